@@ -115,6 +115,9 @@ namespace Domino.Run
                 return;
             try
             {
+                // FileInfo caches Exists, so without a refresh a new log would be re-created on
+                // every line.
+                log_file.Refresh();
                 if (log_file.Exists)
                 {
                     using (var file = log_file.AppendText())

@@ -136,7 +136,7 @@ namespace Domino.Run
                 {
                     var v = new ProductVersion(d.Name);
 
-                    if (!Domino.Run.Version.Contain(v))
+                    if (!Version.Contain(v))
                         continue;
 
                     if (v > ver)
@@ -158,7 +158,7 @@ namespace Domino.Run
                 {
                     var v = new ProductVersion(d.Name);
 
-                    if (!Domino.Run.Version.Contain(v))
+                    if (!Version.Contain(v))
                         continue;
 
                     if (v > ver)
@@ -195,7 +195,7 @@ namespace Domino.Run
                 {
                     var v = new ProductVersion(d);
 
-                    if (!Domino.Run.Version.Contain(v))
+                    if (!Version.Contain(v))
                         continue;
 
                     if (v > ver)
@@ -214,7 +214,7 @@ namespace Domino.Run
                 {
                     var v = new ProductVersion(d);
 
-                    if (!Domino.Run.Version.Contain(v))
+                    if (!Version.Contain(v))
                         continue;
 
                     if (v > ver)

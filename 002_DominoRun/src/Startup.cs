@@ -94,7 +94,8 @@ namespace Domino.Run
                     // product in the order given.
                     cmd_product_options += cmd + " ";
                 }
-                else if (cmd.StartsWith("/"))
+                // The first argument is always the executable, whose path may start with '/'.
+                else if (cmd.StartsWith("/") && Commands.Count > 0)
                 {
                     Options.Add(cmd.ToLower());
                     cmd_product_options += cmd + " ";
