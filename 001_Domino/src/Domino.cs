@@ -4,6 +4,7 @@ using System.Xml;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Domino;
+using Domino.Run;
 
 namespace Domino {
 	/// <summary>
@@ -181,7 +182,7 @@ namespace Domino {
 				// Any failure in the lookup, including an unknown or empty database id, yields
 				// null instead of an exception.
 				try {
-					return Workplace.GetDatabaseInfo(START.Info.DatabaseID);
+					return Workplace.GetDatabaseInfo(Startup.Param("database"));
 				} catch {
 					return null;
 				}
@@ -296,7 +297,7 @@ namespace Domino {
 		public static bool IsDatabaseDefined {
 			get {
 				// Whitespace-only ids count as undefined, like null or empty ones.
-				return !String.IsNullOrWhiteSpace(START.Info.DatabaseID);
+				return !String.IsNullOrWhiteSpace(Startup.Param("database"));
 			}
 		}
 
@@ -308,7 +309,7 @@ namespace Domino {
 				// Any failure yields an empty string, so callers can't tell a missing database
 				// from a failed lookup.
 				try {
-					WorkplaceDatabaseInfo db=Workplace.GetDatabaseInfo(START.Info.DatabaseID);
+					WorkplaceDatabaseInfo db=Workplace.GetDatabaseInfo(Startup.Param("database"));
 					return Workplace.ConnectionString(db.Server);
 				} catch {
 					return String.Empty;
@@ -322,7 +323,7 @@ namespace Domino {
 		public static String DatabaseName {
 			get {
 				try {
-					IDatabaseInfo db=Workplace.GetDatabaseInfo(START.Info.DatabaseID);
+					IDatabaseInfo db=Workplace.GetDatabaseInfo(Startup.Param("database"));
 					return db.Description;
 				} catch {
 					return String.Empty;
@@ -336,7 +337,7 @@ namespace Domino {
 		public static String DatabaseSchemeName {
 			get {
 				try {
-					IDatabaseInfo db=Workplace.GetDatabaseInfo(START.Info.DatabaseID);
+					IDatabaseInfo db=Workplace.GetDatabaseInfo(Startup.Param("database"));
 					return db.SchemeName;
 				} catch {
 					return String.Empty;
@@ -350,7 +351,7 @@ namespace Domino {
 		public static String DatabasePassword {
 			get {
 				try {
-					IDatabaseInfo db=Workplace.GetDatabaseInfo(START.Info.DatabaseID);
+					IDatabaseInfo db=Workplace.GetDatabaseInfo(Startup.Param("database"));
 					return db.SchemeName;
 				} catch {
 					return String.Empty;
@@ -364,7 +365,7 @@ namespace Domino {
 		public static String SftDirectory {
 			get {
 				try {
-					return String.Empty;
+					return Workplace.System.SftDirectory;
 				} catch {
 					return String.Empty;
 				}

@@ -5,6 +5,7 @@ namespace Domino
 	using System.Text;
 	using System.Xml;
 	using System.Collections.Generic;
+	using Domino.Run;
 	
 	public partial class Nls {
 		public static class Context {
@@ -421,7 +422,7 @@ namespace Domino
 				if(String.IsNullOrWhiteSpace(Lang)) 
 					return;
 				Option.System.AddStartupOption(58327062);
-				DictionaryRoot=Path.Combine(LOCATION.DIRECTORY.DICTIONARIES,Lang);
+				DictionaryRoot=Path.Combine(Workplace.DIRECTORY.DICTIONARIES,Lang);
 				if(!String.IsNullOrWhiteSpace(Translator)) {
 					OperatingFileName=Path.Combine(DictionaryRoot,Translator+".personal."+Lang+".xml");
 					// The personal file loads before the base file; each fills only its own slot,
@@ -434,7 +435,7 @@ namespace Domino
 				BaseFileName=Path.Combine(DictionaryRoot,"base."+Lang+".xml");
 				LoadDictionary(DictionaryType.BaseDictionary,BaseFileName);
 			} catch(Exception ex) {
-				Log.WorkplaceLog.Show("nls : {0}",ex);
+				Workplace.Log.Show("nls : {0}",ex);
 			}
 		}
 
@@ -576,7 +577,7 @@ namespace Domino
 				w.WriteEndElement(); // dictionary
 				w.Close();
 			} catch(Exception ex) {
-				Log.WorkplaceLog.Show("Ошибка при сохранении словаря {0} : {1} ",filename,ex.Message);
+				Workplace.Log.Show("Ошибка при сохранении словаря {0} : {1} ",filename,ex.Message);
 			}
 		}
 		//-------------------------------------------------

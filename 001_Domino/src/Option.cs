@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using Domino.Run;
 
 namespace Domino
 {
@@ -22,13 +23,13 @@ namespace Domino
       {
         // If the "options" argument is absent, Split on null throws and the empty catch ends the
         // loop. Valid options parsed before a failure stay added.
-        var optionsArg = START.ArgValue("options", null);
+        var optionsArg = Startup.Param("options");
         string[] options = optionsArg.Split(new char[] { ',' });
         foreach (var optionStr in options)
         {
           if (!AddStartupOption(optionStr))
           {
-            Log.WorkplaceLog.WriteLine("bad command line option \"{0}\"", optionStr);
+            Workplace.Log.WriteLine("bad command line option \"{0}\"", optionStr);
           }
         }
       }

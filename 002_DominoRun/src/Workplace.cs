@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using System.Xml;
 
 namespace Domino.Run
 {
@@ -43,6 +44,46 @@ namespace Domino.Run
         /// Indexed by workplace type: slave and master are true, single is false.
         /// </summary>
         private bool[] sync_needed = { true, true, false };
+
+        /// <summary>
+        /// Folders of the library that runs in the product program.
+        /// </summary>
+        public static class DIRECTORY
+        {
+            public static string HOME { get { return System.GetPath(Folder.Home); } }
+            public static string DEFAULTS { get { return System.GetPath("defaults"); } }
+            public static string DICTIONARIES { get { return System.GetPath("dictionaries"); } }
+        }
+
+        public static string Lang { get { return System.Xml.GetProp("lang"); } }
+        public static string Translator { get { return System.Xml.GetProp("translator"); } }
+        public static string Country { get { return System.Xml.GetProp("country"); } }
+
+        /// <summary>
+        /// The "database" node with this id under "databases"; a missing id throws.
+        /// </summary>
+        public static WorkplaceDatabaseInfo GetDatabaseInfo(string id)
+        {
+            XmlNodeList nodes = System.Xml.SelectNodes("databases", "database");
+
+            if (nodes != null)
+            {
+                foreach (XmlNode node in nodes)
+                {
+                    XmlAttribute attr = node.Attributes["id"];
+
+                    if (attr != null && attr.Value == id)
+                        return new WorkplaceDatabaseInfo(node);
+                }
+            }
+
+            throw new ArgumentException(string.Format("database \"{0}\" is not defined", id));
+        }
+
+        public static string ConnectionString(string server)
+        {
+            return "Data Source=" + server;
+        }
 
         #region Singleton
 

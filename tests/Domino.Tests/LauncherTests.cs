@@ -18,6 +18,8 @@ namespace Domino.Tests
             Ensure();
         }
 
+        public static readonly string[] Host = { "domino8.exe", "Domino.dll", "DominoRun.exe", "BytesRoad.Net.Ftp.dll", "FluentFTP.dll" };
+
         static string StartProduct(string wp, string product, string args = "")
         {
             string log = Path.Combine(wp, "home", "domino8.log");
@@ -31,7 +33,8 @@ namespace Domino.Tests
             var v = new ProductVersion(version);
             string bin = Path.Combine(share, "product", "shop", v.Path, "bin");
             Directory.CreateDirectory(bin);
-            File.Copy("domino8.exe", Path.Combine(bin, "domino8.exe"));
+            foreach (var file in Host)
+                File.Copy(file, Path.Combine(bin, file));
         }
 
         [Fact]

@@ -27,10 +27,15 @@ namespace Domino.Tests
                 Directory.CreateDirectory(dir);
             }
             File.WriteAllText(Path.Combine(Root, "workplace.xml"),
-                "<workplace share=\"" + Share + "\"/>");
+                "<workplace share=\"" + Share + "\" lang=\"ru\" translator=\"tester\" country=\"am\">" +
+                "<databases><database id=\"main\" server=\"db1\" description=\"Main base\" scheme=\"SHOP\"/></databases></workplace>");
             File.WriteAllText(Path.Combine(Share, "workgroup.xml"), "<workgroup/>");
+            Write(Path.Combine(Root, "dictionaries", "ru", "base.ru.xml"), Dictionary);
             foreach (var file in new[] { "workplace.xml", "workgroup.xml", "company.xml" })
                 Link(file);
+            Link("dictionaries", "ru", "base.ru.xml");
+            Link("dictionaries", "ru", "tester.personal.ru.xml");
+            Link("home", "nls_statistic.xml");
         }
 
         /// <summary>
@@ -43,6 +48,14 @@ namespace Domino.Tests
             string alias = Root.Substring(0, Root.LastIndexOf('/') + 1) + @"c:\domino\" + string.Join(@"\", path);
             Process.Start(new ProcessStartInfo("ln", "-sfn \"" + Path.Combine(Root, Path.Combine(path)) + "\" \"" + alias + "\"") { UseShellExecute = false }).WaitForExit();
         }
+
+        public const string Dictionary = @"<dictionary>
+  <p n=""Файл ({0})"" v=""File ({0})""/>
+  <p n=""Сохранить"" v=""Save""><ctx n=""10"" v=""Store""/></p>
+  <p n=""Строка"" v=""Line\none""/>
+  <p n=""Открыть"" v=""Open""/>
+  <p n=""Закрыть"" v=""Close""><ctx n=""10"" v=""Shut""/></p>
+</dictionary>";
 
         public static void Ensure() { }
 
