@@ -876,20 +876,20 @@ namespace FP510FN
                 catch { dTaxSumm_00_1 = new decimal(0); }
 
                 // Each positive VAT sum becomes one unnamed line with quantity 1 and price equal
-                // to the sum. Lines go in before the payments on this path, while the older path
-                // adds tenders first.
+                // to the sum, added to the correction receipt. Lines go in before the payments on
+                // this path, while the older path adds tenders first.
                 if (dTaxSumm18_1 > 0)
-                    oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20, dTaxSumm18_1, dConst);
+                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20, dTaxSumm18_1, dConst));
                 if (dTaxSumm10_1 > 0)
-                    oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10, dTaxSumm10_1, dConst);
+                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10, dTaxSumm10_1, dConst));
                 if (dTaxSumm18_118_1 > 0)
-                    oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20120, dTaxSumm18_118_1, dConst);
+                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20120, dTaxSumm18_118_1, dConst));
                 if (dTaxSumm10_110_1 > 0)
-                    oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10110, dTaxSumm10_110_1, dConst);
+                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10110, dTaxSumm10_110_1, dConst));
                 if (dTaxSumm0_1 > 0)
-                    oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat0, dTaxSumm0_1, dConst);
+                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat0, dTaxSumm0_1, dConst));
                 if (dTaxSumm_00_1 > 0)
-                    oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.VatNone, dTaxSumm_00_1, dConst);
+                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.VatNone, dTaxSumm_00_1, dConst));
 
                 // добавляю оплату
                 if (dCard1 > 0)
