@@ -168,7 +168,7 @@ namespace Fw16.Native
             var doc = device.Open as CashDocument;
             if (doc == null)
                 throw new InvalidOperationException("no cash document is open");
-            bool output = doc.Type == NFDocType.OutputCheck;
+            bool output = doc.Kind == NFDocType.OutputCheck;
             if (output && doc.Amount > device.Registers[0])
                 throw new InvalidOperationException("not enough cash in the drawer");
             device.Registers[0] += output ? -doc.Amount : doc.Amount;
@@ -196,12 +196,12 @@ namespace Fw16.Native
 
         class CashDocument : Document
         {
-            public readonly NFDocType Type;
+            public readonly NFDocType Kind;
             public decimal Amount;
 
             public CashDocument(Device device, NFDocType type) : base(device, DocumentType.CashDocument)
             {
-                Type = type;
+                Kind = type;
             }
         }
     }

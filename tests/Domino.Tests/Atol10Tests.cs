@@ -1,24 +1,16 @@
 using System;
-using System.IO;
 using Atol10_Net;
 using Xunit;
 
 namespace Domino.Tests
 {
-    public class Atol10Tests : IDisposable
+    public class Atol10Tests : TapeTests
     {
         readonly Atol10N ecr = new Atol10N();
-        readonly StringWriter tape = new StringWriter();
-        readonly TextWriter console = Console.Out;
 
-        public Atol10Tests()
+        public override void Dispose()
         {
-            Console.SetOut(tape);
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
+            base.Dispose();
             ecr.Dispose();
         }
 

@@ -6,20 +6,13 @@ using Xunit;
 
 namespace Domino.Tests
 {
-    public class FP510Tests : IDisposable
+    public class FP510Tests : TapeTests
     {
         readonly EcrFP510 ecr = new EcrFP510();
-        readonly StringWriter tape = new StringWriter();
-        readonly TextWriter console = Console.Out;
 
-        public FP510Tests()
+        public override void Dispose()
         {
-            Console.SetOut(tape);
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
+            base.Dispose();
             Environment.SetEnvironmentVariable("FW16_FFD_VERSION", null);
             ecr.Dispose();
         }

@@ -100,4 +100,23 @@ namespace Domino.Tests
             return File.ReadAllText(path);
         }
     }
+
+    /// <summary>
+    /// Keeps what the register stand-ins print while a test runs.
+    /// </summary>
+    public abstract class TapeTests : IDisposable
+    {
+        protected readonly StringWriter tape = new StringWriter();
+        readonly TextWriter console = Console.Out;
+
+        protected TapeTests()
+        {
+            Console.SetOut(tape);
+        }
+
+        public virtual void Dispose()
+        {
+            Console.SetOut(console);
+        }
+    }
 }
