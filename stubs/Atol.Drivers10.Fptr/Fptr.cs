@@ -445,7 +445,7 @@ namespace Atol.Drivers10.Fptr
                 double paid;
                 receipt.Payments.TryGetValue(type, out paid);
                 receipt.Payments[type] = Math.Round(paid + sum, 2);
-                Answer(Constants.LIBFPTR_PARAM_REMAINDER, Math.Max(0, Math.Round(receipt.Sum - receipt.Paid, 2)));
+                Answer(Constants.LIBFPTR_PARAM_REMAINDER, Remainder);
                 Answer(Constants.LIBFPTR_PARAM_CHANGE, Change);
                 return Ok();
             });
@@ -584,6 +584,11 @@ namespace Atol.Drivers10.Fptr
             get { return "Stand-in model " + (Setting("Model") ?? "?"); }
         }
 
+        double Remainder
+        {
+            get { return receipt == null ? 0 : Math.Max(0, Math.Round(receipt.Sum - receipt.Paid, 2)); }
+        }
+
         double Change
         {
             get { return receipt == null ? 0 : Math.Max(0, Math.Round(receipt.Paid - receipt.Sum, 2)); }
@@ -607,7 +612,7 @@ namespace Atol.Drivers10.Fptr
             Answer(Constants.LIBFPTR_PARAM_RECEIPT_TYPE, receipt == null ? 0u : receipt.Type);
             Answer(Constants.LIBFPTR_PARAM_RECEIPT_NUMBER, receipt == null ? receiptsInShift : receipt.Number);
             Answer(Constants.LIBFPTR_PARAM_RECEIPT_SUM, receipt == null ? 0.0 : receipt.Sum);
-            Answer(Constants.LIBFPTR_PARAM_REMAINDER, receipt == null ? 0.0 : Math.Max(0, Math.Round(receipt.Sum - receipt.Paid, 2)));
+            Answer(Constants.LIBFPTR_PARAM_REMAINDER, Remainder);
             Answer(Constants.LIBFPTR_PARAM_CHANGE, Change);
         }
 
