@@ -274,6 +274,9 @@ namespace Domino.Run
                 {
                     var dest_name = Path.Combine(local.FullName, f.Name);
 
+                    if (File.Exists(dest_name))
+                        continue;
+
                     f.CopyTo(dest_name);
                 }
             }

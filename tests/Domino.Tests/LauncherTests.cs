@@ -108,6 +108,22 @@ namespace Domino.Tests
         }
 
         [Fact]
+        public void SftFilesAddedLaterReachTheWorkplace()
+        {
+            // The share is listed in the file system's order: with twenty files already present,
+            // the new one is seldom listed before all of them.
+            Workplace wp = Workplace.System;
+            for (int i = 0; i < 20; i++)
+                Write(Path.Combine(Share, "sft", i + ".txt"), "old");
+            wp.SyncCommonFiles("sft", "*");
+            Write(Path.Combine(Share, "sft", "0.txt"), "changed");
+            Write(Path.Combine(Share, "sft", "c.new"), "c");
+            wp.SyncCommonFiles("sft", "*");
+            Assert.Equal("old", File.ReadAllText(wp.GetPath("sft", "0.txt")));
+            Assert.True(File.Exists(wp.GetPath("sft", "c.new")));
+        }
+
+        [Fact]
         public void LogKeepsEveryLineAndRotatesPastTheLimit()
         {
             string big = Log.LogPath("big.log");
