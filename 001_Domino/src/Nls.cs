@@ -714,7 +714,7 @@ namespace Domino
 			if(String.IsNullOrEmpty(GLOBAL.StatisticFileName)) {
 				entry=GLOBAL.FindEntry(name);
 				if(entry==null)
-					return original;
+					return OriginalToOriginal(original);
 			} else {
 				entry=GLOBAL.CreateEntry(name);
 				entry.SetStatistic(ctx,DateTime.Now);

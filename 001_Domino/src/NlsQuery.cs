@@ -30,9 +30,9 @@ namespace Domino
     int _ContextConditionIndex = 0;
     public NlsQuery()
     {
-      LoadContextConditionIndex();
       TranslateCondition = (TranslateConditionType)config.GetLong("TranslateCondition");
       AccessCondition = (AccessConditionType)config.GetLong("AccessCondition");
+      LoadContextConditionIndex();
       CalculateAccessTime();
     }
     void LoadContextConditionIndex()

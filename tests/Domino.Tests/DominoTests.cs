@@ -35,7 +35,7 @@ namespace Domino.Tests
             string home = Path.Combine(wp, "home");
             Directory.CreateDirectory(home);
 
-            RunExe("domino8.exe", "project workplace=" + wp + " database=main options=14.100,14.101,bad Сохранить Новое", home);
+            RunExe("domino8.exe", "project workplace=" + wp + " database=main options=14.100,14.101,bad Сохранить Новое Нет" + U("x"), home);
             string log = File.ReadAllText(Path.Combine(home, "domino8.log"));
             Assert.Contains("options: 917604,917605,58327056,58327062", log);
             Assert.Contains("database: True Main base SHOP Data Source=db1 True", log);
@@ -43,6 +43,7 @@ namespace Domino.Tests
             Assert.Contains("country: kz 26738706", log);
             Assert.Contains("Сохранить => Save", log);
             Assert.Contains("Новое => Новое", log);
+            Assert.Contains("Нет" + U("x") + " => Нетx", log);
             Assert.Contains("bad command line option \"bad\"", File.ReadAllText(Path.Combine(wp, "log", "workplace.log")));
 
             // No statistics: the unknown phrase is not added, so /nls finds no entries and returns.
@@ -187,6 +188,23 @@ namespace Domino.Tests
                 Assert.Equal(222, Field<DataGridView>(form, "Table").Columns[1].Width);
                 Assert.Equal(900, form.Width);
             }
+        }
+
+        [Fact]
+        public void QueryKeepsItsFiltersWhenTheStoredContextIsOutOfRange()
+        {
+            CfgObject config = CfgObject.Create("nls_query");
+            config.SetProp("ContextCondition", "3");
+            config.SetProp("TranslateCondition", "1");
+            config.SetProp("AccessCondition", "4");
+            Nls.ChangeCurrentCtx(0);
+            var query = new NlsQuery();
+            Assert.Equal(0, query.ContextConditionIndex);
+            Assert.Equal(1, query.TranslateConditionIndex);
+            Assert.Equal(4, query.AccessConditionIndex);
+            Assert.Contains("n=\"AccessCondition\" v=\"4\"", File.ReadAllText(config.FullName));
+            query.TranslateConditionIndex = 0;
+            query.AccessConditionIndex = 0;
         }
 
         [Fact]
