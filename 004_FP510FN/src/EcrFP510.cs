@@ -671,8 +671,6 @@ namespace FP510FN
                 //Код товара, Цена товара, Наименование товара, Учитывается ли НДС, Номер секции
                 item.Set(stCode, stName, dAmount, dPrice, VAT);
 
-                ReceiptItemList.Add(iLine, item);
-
                 // The device line takes stBarcode as its code, while the list keeps stCode. Storno
                 // matching uses stCode.
                 var oItem = m_Receipt.NewItemPriced(stBarcode, stName, VAT, dPrice, dAmount);
@@ -697,6 +695,7 @@ namespace FP510FN
                 }
 
                 m_Receipt.AddEntry(oItem);
+                ReceiptItemList.Add(iLine, item);
             }
             catch (Exception eErr)
             {

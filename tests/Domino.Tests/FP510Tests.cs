@@ -117,6 +117,23 @@ namespace Domino.Tests
         }
 
         [Fact]
+        public void StornoAfterARefusedLineTakesTheRightDeviceLine()
+        {
+            Start();
+            Assert.True(ecr.OpenCheck(1, ""));
+            Assert.False(Line("000", 1, -1));
+            Assert.True(Line("001", 1, 10));
+            Assert.False(Line("002", 1, -1));
+            Assert.False(ecr.AddCheckLine("003", "Agent", 1, 30, 1, 4, 1, "003", 1, "7701", "Supplier", null));
+            Assert.True(Line("004", 1, 40));
+            Assert.True(Line("005", 1, 50));
+            Assert.True(ecr.StornoCheckLine("004", "Item 004", 1, 40, 1), ecr.GetErrDescription());
+            Assert.True(ecr.StornoCheckLine("005", "Item 005", 1, 50, 1), ecr.GetErrDescription());
+            Assert.Equal(10, ecr.GetCheckTotal(), 2);
+            Assert.True(ecr.CancelCheck());
+        }
+
+        [Fact]
         public void ReceiptsThatFailToOpenOrClose()
         {
             double sum, change;
