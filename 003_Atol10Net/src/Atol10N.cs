@@ -908,9 +908,10 @@ namespace Atol10_Net
         }
         public double GetCheckTotal()
         {
-            double dCheckSum = 0.0f;
+            int iCheckType, iCheckNo;
+            double dCheckSum = 0.0f, dChangeSum;
             if (!IsValid()) return dCheckSum;
-            dCheckSum = 0.0f;
+            GetCheckInfo(out iCheckType, out iCheckNo, out dCheckSum, out dChangeSum);
             return dCheckSum;
         }
 

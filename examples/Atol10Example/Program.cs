@@ -37,14 +37,12 @@ namespace Atol10Example
             Step("OpenSession", ecr.OpenSession());
             Step("CreditCash", ecr.CreditCash(1000));
             Step("OpenCheck", ecr.OpenCheck(1, "buyer@example.com", "", ""));
-            double total = 0;
             foreach (string[] item in args.Skip(2).Select(s => s.Split(';')))
             {
                 double quantity = double.Parse(item[2], CultureInfo.InvariantCulture), price = double.Parse(item[3], CultureInfo.InvariantCulture);
-                total += Math.Round(quantity * price, 2);
                 Step("AddCheckLine " + item[1], ecr.AddCheckLine("1", item[0], item[1], quantity, price, int.Parse(item[4]), 4, 1, null));
             }
-            double card = Math.Floor(total / 2), cash = Math.Ceiling((total - card) / 100) * 100;
+            double total = ecr.GetCheckTotal(), card = Math.Floor(total / 2), cash = Math.Ceiling((total - card) / 100) * 100;
             double sum, change;
             string number, sign;
             if (Step("CloseCheck", ecr.CloseCheck(cash, card, 0, 0, 0, 0, out sum, out change, out number, out sign)))

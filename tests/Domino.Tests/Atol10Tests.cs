@@ -127,6 +127,21 @@ namespace Domino.Tests
         }
 
         [Fact]
+        public void CheckTotalIsTheOpenReceiptsSum()
+        {
+            double sum, change;
+            string number, sign;
+            Assert.True(ecr.Init(5, 9600));
+            Assert.True(ecr.OpenSession());
+            Assert.True(ecr.OpenCheck(1, "", "", ""));
+            Assert.True(ecr.AddCheckLine("1", "001", "Bread", 2, 45.5, 1, 4, 1, null));
+            Assert.False(ecr.AddCheckLine("1", "002", "None", 0, 10, 1, 4, 1, null));
+            Assert.Equal(91, ecr.GetCheckTotal(), 2);
+            Assert.True(ecr.CloseCheck(0, ecr.GetCheckTotal(), 0, 0, 0, 0, out sum, out change, out number, out sign), ecr.GetErrDescription());
+            Assert.Equal(0, ecr.GetCheckTotal());
+        }
+
+        [Fact]
         public void Printing()
         {
             Assert.False(ecr.Cut());
