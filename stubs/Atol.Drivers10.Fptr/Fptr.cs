@@ -140,8 +140,8 @@ namespace Atol.Drivers10.Fptr
             public string Customer;
             public List<Line> Lines = new List<Line>();
             public Dictionary<uint, double> Payments = new Dictionary<uint, double>();
-            public double Sum { get { return Math.Round(Lines.Sum(l => l.Sum), 2); } }
-            public double Paid { get { return Math.Round(Payments.Values.Sum(), 2); } }
+            public double Sum { get { return Math.Round(Lines.Sum(l => l.Sum), 2, MidpointRounding.AwayFromZero); } }
+            public double Paid { get { return Math.Round(Payments.Values.Sum(), 2, MidpointRounding.AwayFromZero); } }
         }
 
         Dictionary<int, object> input = new Dictionary<int, object>();
@@ -416,7 +416,7 @@ namespace Atol.Drivers10.Fptr
                 };
                 if (line.Price < 0 || line.Quantity <= 0)
                     return Fail(Error.BadParam, "bad price or quantity");
-                line.Sum = Math.Round(line.Price * line.Quantity, 2);
+                line.Sum = Math.Round(line.Price * line.Quantity, 2, MidpointRounding.AwayFromZero);
                 if (input.ContainsKey(TagAgentSign))
                 {
                     byte[] info = (byte[])Input(TagSupplierInfo, new byte[0]);
@@ -444,7 +444,7 @@ namespace Atol.Drivers10.Fptr
                     return Fail(Error.NonCashOverpaid, "a non-cash payment goes past the receipt sum");
                 double paid;
                 receipt.Payments.TryGetValue(type, out paid);
-                receipt.Payments[type] = Math.Round(paid + sum, 2);
+                receipt.Payments[type] = Math.Round(paid + sum, 2, MidpointRounding.AwayFromZero);
                 Answer(Constants.LIBFPTR_PARAM_REMAINDER, Remainder);
                 Answer(Constants.LIBFPTR_PARAM_CHANGE, Change);
                 return Ok();
@@ -462,7 +462,7 @@ namespace Atol.Drivers10.Fptr
                     return Fail(Error.NotPaid, "the receipt is not fully paid");
                 double cashPaid;
                 receipt.Payments.TryGetValue(Constants.LIBFPTR_PT_CASH, out cashPaid);
-                double drawer = Math.Round(cashPaid - Change, 2);
+                double drawer = Math.Round(cashPaid - Change, 2, MidpointRounding.AwayFromZero);
                 if (receipt.Type == Constants.LIBFPTR_RT_SELL_RETURN && drawer > cash)
                     return Fail(Error.NoCash, "not enough cash in the drawer");
                 cash += receipt.Type == Constants.LIBFPTR_RT_SELL ? drawer : -drawer;
@@ -586,12 +586,12 @@ namespace Atol.Drivers10.Fptr
 
         double Remainder
         {
-            get { return receipt == null ? 0 : Math.Max(0, Math.Round(receipt.Sum - receipt.Paid, 2)); }
+            get { return receipt == null ? 0 : Math.Max(0, Math.Round(receipt.Sum - receipt.Paid, 2, MidpointRounding.AwayFromZero)); }
         }
 
         double Change
         {
-            get { return receipt == null ? 0 : Math.Max(0, Math.Round(receipt.Paid - receipt.Sum, 2)); }
+            get { return receipt == null ? 0 : Math.Max(0, Math.Round(receipt.Paid - receipt.Sum, 2, MidpointRounding.AwayFromZero)); }
         }
 
         static string PaymentName(uint type)
@@ -629,7 +629,7 @@ namespace Atol.Drivers10.Fptr
                     return Fail(Error.BadParam, "bad sum");
                 if (sign < 0 && sum > cash + 0.001)
                     return Fail(Error.NoCash, "not enough cash in the drawer");
-                cash = Math.Round(cash + sign * sum, 2);
+                cash = Math.Round(cash + sign * sum, 2, MidpointRounding.AwayFromZero);
                 Document("{0} {1:0.00}", title, sum);
                 return Ok();
             });
@@ -658,7 +658,7 @@ namespace Atol.Drivers10.Fptr
 
         static void Add(Dictionary<uint, double> totals, uint type, double sum)
         {
-            totals[type] = Math.Round(Sum(totals, type) + sum, 2);
+            totals[type] = Math.Round(Sum(totals, type) + sum, 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>

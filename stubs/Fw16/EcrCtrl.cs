@@ -501,7 +501,7 @@ namespace Fw16.Ecr
         public ItemFlags Kind { get; set; }
         public TransferInfo Transfer { get; set; }
 
-        internal decimal Sum { get { return Storned ? 0 : Math.Round(Price * Quantity, 2); } }
+        internal decimal Sum { get { return Storned ? 0 : Math.Round(Price * Quantity, 2, MidpointRounding.AwayFromZero); } }
     }
 
     public class Receipt : Document
@@ -616,7 +616,7 @@ namespace Fw16.Ecr
             foreach (var e in entries)
             {
                 Console.WriteLine("  {0}{1} {2} {3} x {4:0.00} = {5:0.00} {6} kind {7}/{8}", e.Storned ? "STORNO " : "", e.Code, e.Name, e.Quantity, e.Price,
-                    Math.Round(e.Price * e.Quantity, 2), e.Vat, (byte)e.PaymentKind, (byte)e.Kind);
+                    Math.Round(e.Price * e.Quantity, 2, MidpointRounding.AwayFromZero), e.Vat, (byte)e.PaymentKind, (byte)e.Kind);
                 if (e.Transfer != null)
                     Console.WriteLine("    agent {0} supplier {1} {2} {3}", (byte)e.Transfer.Kind, e.Transfer.Supplier.Name, e.Transfer.Supplier.TaxId, e.Transfer.Supplier.Phones);
             }
@@ -656,7 +656,7 @@ namespace Fw16.Ecr
         readonly EcrOperator op;
         readonly ReceiptKind kind;
         readonly List<string> lines = new List<string>();
-        decimal tendered, amount;
+        decimal tendered, amount, cash;
 
         internal Correction(Device device, EcrOperator op, ReceiptKind kind) : base(device, DocumentType.Correction)
         {
@@ -675,6 +675,8 @@ namespace Fw16.Ecr
         {
             Check();
             lines.Add(string.Format("  {0} {1:0.00}", code, value));
+            if (code == CmdExecutor.TenderCode.Cash)
+                cash += value;
             return tendered += value;
         }
 
@@ -694,6 +696,9 @@ namespace Fw16.Ecr
             if (tendered <= 0)
                 throw new InvalidOperationException("nothing is tendered");
             Cause.Kind = Kind;
+            bool income = kind == ReceiptKind.Sale;
+            Device.Registers[0] += income ? cash : -cash;
+            Device.Registers[income ? 1 : 2] += amount;
             Close();
             Console.WriteLine("CORRECTION {0}: {1}", kind, Cause);
             lines.ForEach(Console.WriteLine);
