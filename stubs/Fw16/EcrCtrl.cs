@@ -75,6 +75,16 @@ namespace Fw16
 
         public string Id { get { return "0510" + Port.ToString("D8"); } }
 
+        /// <summary>
+        /// Counts a receipt's cash into the drawer and its sum into the shift's sales or returns.
+        /// </summary>
+        public void Count(ReceiptKind kind, decimal cash, decimal sum)
+        {
+            bool income = kind == ReceiptKind.Sale;
+            Registers[0] += income ? cash : -cash;
+            Registers[income ? 1 : 2] += sum;
+        }
+
         public void NoDocument()
         {
             if (Open != null)
@@ -604,9 +614,7 @@ namespace Fw16.Ecr
                 throw new InvalidOperationException(string.Format("paid {0:0.00} of {1:0.00}", Paid, Due));
             decimal change = Paid - Due;
             decimal cash = payments.Where(p => p.Key == CmdExecutor.TenderCode.Cash).Sum(p => p.Value) - change;
-            bool income = kind == ReceiptKind.Sale;
-            Device.Registers[0] += income ? cash : -cash;
-            Device.Registers[income ? 1 : 2] += Due;
+            Device.Count(kind, cash, Due);
             Device.DocCounter++;
             Close();
 
@@ -696,9 +704,7 @@ namespace Fw16.Ecr
             if (tendered <= 0)
                 throw new InvalidOperationException("nothing is tendered");
             Cause.Kind = Kind;
-            bool income = kind == ReceiptKind.Sale;
-            Device.Registers[0] += income ? cash : -cash;
-            Device.Registers[income ? 1 : 2] += amount;
+            Device.Count(kind, cash, amount);
             Close();
             Console.WriteLine("CORRECTION {0}: {1}", kind, Cause);
             lines.ForEach(Console.WriteLine);
