@@ -79,7 +79,7 @@ namespace Domino.Run{
 		}
 		public bool ConnectToSupportCenter(){
 			string login= Name;
-			string passwd= login;
+			string passwd= workgroup.Xml.GetProp("company","password");
 			string uri_str= SupportCenter;
 			try{
 				Uri uri= new Uri(uri_str);

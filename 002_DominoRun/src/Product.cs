@@ -101,8 +101,8 @@ namespace Domino.Run
                 dom = combine(LocalPath, "bin", "domino8.exe");
 
             // The first argument is the project folder for this product inside the local version,
-            // followed by the pass-through options.
-            return TryRun(dom, combine(LocalPath, "project", Name) + " " + options);
+            // quoted as it may hold spaces, followed by the pass-through options.
+            return TryRun(dom, "\"" + combine(LocalPath, "project", Name) + "\" " + options);
         }
         /// <summary>
         /// The local search uses this workplace's root and the common search uses the workgroup

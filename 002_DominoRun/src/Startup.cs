@@ -91,14 +91,14 @@ namespace Domino.Run
                 {
                     Params[items[0].ToLower()] = items[1];
                     // Key=value arguments and /options are collected and passed through to the
-                    // product in the order given.
-                    cmd_product_options += cmd + " ";
+                    // product in the order given, each quoted as a value may hold spaces.
+                    cmd_product_options += "\"" + cmd + "\" ";
                 }
                 // The first argument is always the executable, whose path may start with '/'.
                 else if (cmd.StartsWith("/") && Commands.Count > 0)
                 {
                     Options.Add(cmd.ToLower());
-                    cmd_product_options += cmd + " ";
+                    cmd_product_options += "\"" + cmd + "\" ";
                 }
                 else
                 {
@@ -109,7 +109,7 @@ namespace Domino.Run
                         product = Commands[1];
 
                     if (Commands.Count > 2)
-                        cmd_product_options += cmd + " ";
+                        cmd_product_options += "\"" + cmd + "\" ";
                 }
             }
 

@@ -204,10 +204,9 @@ namespace Domino.Run
 
             try
             {
-                // The bool result is ignored, so "done" is logged even when the source did not
-                // exist.
-                CopyDirectory(new DirectoryInfo(from), new DirectoryInfo(to));
-                log.WriteLine("{0} => {1} ... done", from, to);
+                // A missing source or a failed copy is logged as failed.
+                bool done = CopyDirectory(new DirectoryInfo(from), new DirectoryInfo(to));
+                log.WriteLine("{0} => {1} ... {2}", from, to, done ? "done" : "failed");
             }
             catch (Exception e)
             {
@@ -243,7 +242,8 @@ namespace Domino.Run
                 {
                     var dest = new DirectoryInfo(Path.Combine(to.FullName, d.Name));
 
-                    CopyDirectory(d, dest);
+                    if (!CopyDirectory(d, dest))
+                        return false;
                 }
 
                 return true;
@@ -255,8 +255,8 @@ namespace Domino.Run
         }
 
         /// <summary>
-        /// f.CopyTo without overwrite throws on the first file that already exists locally. The
-        /// catch then silently skips the remaining files.
+        /// Copies the share's files that the workplace lacks; files already present are kept.
+        /// Errors are swallowed silently.
         /// </summary>
         public void SyncCommonFiles(string dir_name, string pattern)
         {

@@ -24,7 +24,7 @@ namespace Domino.Tests
         {
             string log = Path.Combine(wp, "home", "domino8.log");
             File.Delete(log);
-            RunExe("DominoRun.exe", product + " workplace=" + wp + args);
+            RunExe("DominoRun.exe", product + " \"workplace=" + wp + "\"" + args);
             return WaitForFile(log);
         }
 
@@ -40,7 +40,7 @@ namespace Domino.Tests
         [Fact]
         public void LauncherCopiesOnlyANewerCompletedSharedVersionAndStartsIt()
         {
-            string root = NewDir(), wp = Path.Combine(root, "wp"), share = Path.Combine(root, "share");
+            string root = NewDir(), wp = Path.Combine(root, "my wp"), share = Path.Combine(root, "share");
             Write(Path.Combine(wp, "workplace.xml"), "<workplace share=\"" + share + "\"/>");
             Write(Path.Combine(share, "workgroup.xml"), "<workgroup/>");
             Write(Path.Combine(share, "sft", "tool.txt"), "tool");
@@ -49,6 +49,9 @@ namespace Domino.Tests
 
             string log = StartProduct(wp, "shop", " key=Val /sw extra");
             Assert.Contains(string.Format(project, "8.1.5") + " workplace=" + wp + " key=Val /sw extra", log);
+            // The paths with a space reach domino8 whole: only "extra" is a plain argument.
+            Assert.Contains("sft: " + Path.Combine(wp, "sft"), log);
+            Assert.Single(Regex.Matches(log, " => "));
             Assert.True(File.Exists(Path.Combine(wp, "sft", "tool.txt")));
             Assert.True(File.Exists(Path.Combine(wp, "workgroup.xml")));
 
@@ -191,7 +194,7 @@ namespace Domino.Tests
                 Write(Path.Combine(ftp, "product", "shop", f), f);
             int port = FreePort();
             using (var server = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-                "-m pyftpdlib -i 127.0.0.1 -p " + port + " -d " + ftp + " -u acme -P acme") { UseShellExecute = false }))
+                "-m pyftpdlib -i 127.0.0.1 -p " + port + " -d " + ftp + " -u acme -P s3cret") { UseShellExecute = false }))
             {
                 try
                 {
@@ -205,7 +208,9 @@ namespace Domino.Tests
                     Assert.False(company.ConnectToSupportCenter());
                     Assert.Contains("as nobody ...", File.ReadAllText(Log.LogPath("workplace.log")));
 
+                    // The password is a setting of its own, not the company's name.
                     company.Name = "acme";
+                    Workplace.Workgroup.Xml.SetProp("company", "password", "s3cret");
                     Assert.True(company.ConnectToSupportCenter());
                     Assert.True(File.Exists(Path.Combine(Share, "company.xml")));
                     Assert.True(File.Exists(Workplace.System.GetPath("sft", "tool2.txt")));
