@@ -346,13 +346,13 @@ namespace Domino {
 		}
 
 		/// <summary>
-		/// Current application database name. Is the info class, so need only access to database params
+		/// Current application database password. Is the info class, so need only access to database params
 		/// </summary>
 		public static String DatabasePassword {
 			get {
 				try {
 					IDatabaseInfo db=Workplace.GetDatabaseInfo(Startup.Param("database"));
-					return db.SchemeName;
+					return db.Password;
 				} catch {
 					return String.Empty;
 				}

@@ -499,44 +499,52 @@ namespace Domino
 			if(String.IsNullOrEmpty(BaseFileName))
 				return;
 			try {
-				// Writes every entry's effective translation into the base file, then moves
-				// personal texts into base in memory.
+				// Writes every entry's effective translation into a new file that replaces the base
+				// file once it is whole; then personal texts move into base in memory.
+				List<Entry.DictionaryTranslations> published=new List<Entry.DictionaryTranslations>();
+				String temp=BaseFileName+".tmp";
 				string translation;                                                     // Проверка строки
 				XmlWriterSettings settings=new XmlWriterSettings();
 				settings.Indent=true;
 				Directory.CreateDirectory(Path.GetDirectoryName(BaseFileName));
-				XmlWriter w=XmlWriter.Create(BaseFileName,settings);
-				w.WriteStartElement("dictionary");
-				foreach(Entry entry in Entries.Values) {
-					translation= entry.DefaultTranslation.Translation;                  // Вычитка перевода строки
-					if(String.IsNullOrEmpty(translation))                               // Если перевод пустой
-						continue;                                                       // - то пропустить
-					w.WriteStartElement("p");                                           // Если перевод есть
-					w.WriteAttributeString("n",entry.Name);                             // Записать имя строки
-					w.WriteAttributeString("v",translation);                            // Записать перевод строки
-					if(entry.CtxTranslation!=null) {                                    // В случае если есть контекстные переводы
-						foreach(KeyValuePair<long,Entry.DictionaryTranslations> p in entry.CtxTranslation) {     // для всех переводов
-							translation=p.Value.Translation;                            // перевод первого контекста
-							if(!String.IsNullOrEmpty(translation)) {                    // если контекстный перевод есть
-								w.WriteStartElement("ctx");                             // записать контекст
-								w.WriteAttributeString("n",p.Key.ToString());           // запись имени контекста
-								w.WriteAttributeString("v",translation);                // запись значения контекста
-								w.WriteEndElement(); // ctx                              // закрытие контекста
-							}
-							// Publication happens after the context text is written, so the file
-							// gets the personal value while memory moves it to base.
-							p.Value.Publicate();                                        // помещение рабочих переводов в базовые
-						}                                                               // повтор до нэ и эн очередь
+				using(XmlWriter w=XmlWriter.Create(temp,settings)) {
+					w.WriteStartElement("dictionary");
+					foreach(Entry entry in Entries.Values) {
+						translation= entry.DefaultTranslation.Translation;                  // Вычитка перевода строки
+						if(String.IsNullOrEmpty(translation))                               // Если перевод пустой
+							continue;                                                       // - то пропустить
+						w.WriteStartElement("p");                                           // Если перевод есть
+						w.WriteAttributeString("n",entry.Name);                             // Записать имя строки
+						w.WriteAttributeString("v",translation);                            // Записать перевод строки
+						if(entry.CtxTranslation!=null) {                                    // В случае если есть контекстные переводы
+							foreach(KeyValuePair<long,Entry.DictionaryTranslations> p in entry.CtxTranslation) {     // для всех переводов
+								translation=p.Value.Translation;                            // перевод первого контекста
+								if(!String.IsNullOrEmpty(translation)) {                    // если контекстный перевод есть
+									w.WriteStartElement("ctx");                             // записать контекст
+									w.WriteAttributeString("n",p.Key.ToString());           // запись имени контекста
+									w.WriteAttributeString("v",translation);                // запись значения контекста
+									w.WriteEndElement(); // ctx                              // закрытие контекста
+								}
+								// The file gets the personal value; memory moves it to base once the
+								// whole file is written.
+								published.Add(p.Value);                                       // помещение рабочих переводов в базовые
+							}                                                               // повтор до нэ и эн очередь
+						}
+						w.WriteEndElement(); // p                                            // закрытие записи
+						// The default translation is promoted only for entries that were written;
+						// entries with an empty default keep their context personal texts.
+						published.Add(entry.DefaultTranslation);
 					}
-					w.WriteEndElement(); // p                                            // закрытие записи
-					// The default translation is promoted only for entries that were written;
-					// entries with an empty default keep their context personal texts.
-					entry.DefaultTranslation.Publicate();
+					w.WriteEndElement(); // dictionary
+					w.Close();
 				}
-				w.WriteEndElement(); // dictionary
-				w.Close();
-
-			} catch {
+				File.Copy(temp,BaseFileName,true);
+				File.Delete(temp);
+				foreach(Entry.DictionaryTranslations t in published)
+					t.Publicate();
+			} catch(Exception ex) {
+				LastError=ex.Message;
+				Workplace.Log.WriteLine("publish {0} ... {1}",BaseFileName,ex.Message);
 			}
 		}
 
@@ -550,32 +558,33 @@ namespace Domino
 				XmlWriterSettings settings=new XmlWriterSettings();
 				settings.Indent=true;
 				Directory.CreateDirectory(Path.GetDirectoryName(filename));
-				XmlWriter w=XmlWriter.Create(filename,settings);
-				w.WriteStartElement("dictionary");
-				foreach(Entry entry in Entries.Values) {
-					// Entries with no default text for this dictionary type are skipped along with
-					// all their context translations.
-					translation=entry.DefaultTranslation.GetDictionaryTranslation(type);
-					if(String.IsNullOrEmpty(translation))
-						continue;
-					w.WriteStartElement("p");
-					w.WriteAttributeString("n",entry.Name);
-					w.WriteAttributeString("v",translation);
-					if(entry.CtxTranslation!=null) {
-						foreach(KeyValuePair<long,Entry.DictionaryTranslations> p in entry.CtxTranslation) {
-							translation=p.Value.GetDictionaryTranslation(type);
-							if(!String.IsNullOrEmpty(translation)) {
-								w.WriteStartElement("ctx");
-								w.WriteAttributeString("n",p.Key.ToString());
-								w.WriteAttributeString("v",p.Value.GetDictionaryTranslation(type));
-								w.WriteEndElement(); // ctx
+				using(XmlWriter w=XmlWriter.Create(filename,settings)) {
+					w.WriteStartElement("dictionary");
+					foreach(Entry entry in Entries.Values) {
+						// Entries with no default text for this dictionary type are skipped along with
+						// all their context translations.
+						translation=entry.DefaultTranslation.GetDictionaryTranslation(type);
+						if(String.IsNullOrEmpty(translation))
+							continue;
+						w.WriteStartElement("p");
+						w.WriteAttributeString("n",entry.Name);
+						w.WriteAttributeString("v",translation);
+						if(entry.CtxTranslation!=null) {
+							foreach(KeyValuePair<long,Entry.DictionaryTranslations> p in entry.CtxTranslation) {
+								translation=p.Value.GetDictionaryTranslation(type);
+								if(!String.IsNullOrEmpty(translation)) {
+									w.WriteStartElement("ctx");
+									w.WriteAttributeString("n",p.Key.ToString());
+									w.WriteAttributeString("v",p.Value.GetDictionaryTranslation(type));
+									w.WriteEndElement(); // ctx
+								}
 							}
 						}
+						w.WriteEndElement(); // p
 					}
-					w.WriteEndElement(); // p
+					w.WriteEndElement(); // dictionary
+					w.Close();
 				}
-				w.WriteEndElement(); // dictionary
-				w.Close();
 			} catch(Exception ex) {
 				Workplace.Log.Show("Ошибка при сохранении словаря {0} : {1} ",filename,ex.Message);
 			}
@@ -584,29 +593,30 @@ namespace Domino
 
 		private void LoadDictionary(DictionaryType DictionaryIndex, String filename) {
 			try {
-				XmlReader xml=XmlReader.Create(filename);
-				Entry name= null;
-				String n, v;
-				long s;
-				while(xml.Read()) {
-					if(xml.IsStartElement(Word.EntryElement)) {
-						n=xml.GetAttribute(Word.NameAttibute);
-						v=xml.GetAttribute(Word.ValueAttibute);
-						// A "p" without a name or value resets the current entry, so the "ctx"
-						// elements after it are ignored.
-						if(String.IsNullOrEmpty(n) || String.IsNullOrEmpty(v)) {
-							name=null;
-							continue;
+				using(XmlReader xml=XmlReader.Create(filename)) {
+					Entry name= null;
+					String n, v;
+					long s;
+					while(xml.Read()) {
+						if(xml.IsStartElement(Word.EntryElement)) {
+							n=xml.GetAttribute(Word.NameAttibute);
+							v=xml.GetAttribute(Word.ValueAttibute);
+							// A "p" without a name or value resets the current entry, so the "ctx"
+							// elements after it are ignored.
+							if(String.IsNullOrEmpty(n) || String.IsNullOrEmpty(v)) {
+								name=null;
+								continue;
+							}
+							name=CreateEntry(n);
+							name.DefaultTranslation.LoadDictionaryTranslation(DictionaryIndex,v);
+						} else if (xml.IsStartElement(Word.ContextElement) && name!=null && long.TryParse(xml.GetAttribute(Word.NameAttibute),out s)) {
+							v=xml.GetAttribute(Word.ValueAttibute);
+							if(!String.IsNullOrEmpty(v))
+								name.CreateDictionaryTranslations(s).LoadDictionaryTranslation(DictionaryIndex,v);
 						}
-						name=CreateEntry(n);
-						name.DefaultTranslation.LoadDictionaryTranslation(DictionaryIndex,v);
-					} else if (xml.IsStartElement(Word.ContextElement) && name!=null && long.TryParse(xml.GetAttribute(Word.NameAttibute),out s)) {
-						v=xml.GetAttribute(Word.ValueAttibute);
-						if(!String.IsNullOrEmpty(v))
-							name.CreateDictionaryTranslations(s).LoadDictionaryTranslation(DictionaryIndex,v);
 					}
+					xml.Close();
 				}
-				xml.Close();
 			} catch {
 			}
 		}
@@ -616,23 +626,24 @@ namespace Domino
 			if(String.IsNullOrEmpty(StatisticFileName))
 				return;
 			try {
-				XmlReader xml=XmlReader.Create(StatisticFileName);
-				Entry e= null;
-				while(xml.Read()) {
-					if(xml.IsStartElement(Word.EntryElement)) {
-						// A "p" with no name attribute passes null to CreateEntry; the exception
-						// is swallowed by the catch and loading stops.
-						e=CreateEntry(xml.GetAttribute(Word.NameAttibute));
-					} else if (xml.IsStartElement("s") && e!=null) {
-						long context;
-						DateTime timestamp;
-						if(long.TryParse(xml.GetAttribute(Word.NameAttibute),out context) 
-							&& DateTime.TryParse(xml.GetAttribute(Word.AcessTimeAttibute),out timestamp)) {
-							e.SetStatistic(context,timestamp);
+				using(XmlReader xml=XmlReader.Create(StatisticFileName)) {
+					Entry e= null;
+					while(xml.Read()) {
+						if(xml.IsStartElement(Word.EntryElement)) {
+							// A "p" with no name attribute passes null to CreateEntry; the exception
+							// is swallowed by the catch and loading stops.
+							e=CreateEntry(xml.GetAttribute(Word.NameAttibute));
+						} else if (xml.IsStartElement("s") && e!=null) {
+							long context;
+							DateTime timestamp;
+							if(long.TryParse(xml.GetAttribute(Word.NameAttibute),out context) 
+								&& DateTime.TryParse(xml.GetAttribute(Word.AcessTimeAttibute),out timestamp)) {
+								e.SetStatistic(context,timestamp);
+							}
 						}
 					}
+					xml.Close();
 				}
-				xml.Close();
 			} catch {
 			}
 		}
@@ -645,23 +656,24 @@ namespace Domino
 			try {
 				XmlWriterSettings settings=new XmlWriterSettings();
 				settings.Indent=true;
-				XmlWriter w=XmlWriter.Create(StatisticFileName, settings);
-				w.WriteStartElement("dictionary");
-				foreach(Entry e in GLOBAL.Entries.Values ) {
-					if(e.Statistic!=null) {
-						w.WriteStartElement(Word.EntryElement);
-						w.WriteAttributeString(Word.NameAttibute,e.Name);
-						foreach(KeyValuePair<long, DateTime> p in e.Statistic) {
-							w.WriteStartElement("s");
-							w.WriteAttributeString(Word.NameAttibute,p.Key.ToString());
-							w.WriteAttributeString(Word.AcessTimeAttibute,p.Value.ToString());
+				using(XmlWriter w=XmlWriter.Create(StatisticFileName, settings)) {
+					w.WriteStartElement("dictionary");
+					foreach(Entry e in GLOBAL.Entries.Values ) {
+						if(e.Statistic!=null) {
+							w.WriteStartElement(Word.EntryElement);
+							w.WriteAttributeString(Word.NameAttibute,e.Name);
+							foreach(KeyValuePair<long, DateTime> p in e.Statistic) {
+								w.WriteStartElement("s");
+								w.WriteAttributeString(Word.NameAttibute,p.Key.ToString());
+								w.WriteAttributeString(Word.AcessTimeAttibute,p.Value.ToString());
+								w.WriteEndElement();
+							} // statistic
 							w.WriteEndElement();
-						} // statistic
-						w.WriteEndElement();
+						}
 					}
+					w.WriteEndElement();
+					w.Close();
 				}
-				w.WriteEndElement();
-				w.Close();
 			} catch {
 			}
 		}

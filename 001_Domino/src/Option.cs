@@ -56,9 +56,9 @@ namespace Domino
     }
     public static void ResetOptions()
     {
-      // After this, both properties refer to the same set, so later GrandOption calls change
-      // StartupOptions as well.
-      System.StartupOptions = System.Options;
+      // The session gets a copy of the startup options, so later GrandOption calls leave
+      // StartupOptions as they are.
+      System.Options = new HashSet<int>(System.StartupOptions);
     }
     bool AddStartupOption(string option) { int index; if (Uid.TryParseIndex(option, out index)) { AddStartupOption(index); return true; } else { return false; } }
     public void AddStartupOption(int option) { StartupOptions.Add(option); Options.Add(option); }

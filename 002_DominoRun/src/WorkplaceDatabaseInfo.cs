@@ -6,6 +6,7 @@ namespace Domino.Run
     {
         string Description { get; }
         string SchemeName { get; }
+        string Password { get; }
     }
 
     /// <summary>
@@ -16,12 +17,14 @@ namespace Domino.Run
         public string Server { get; private set; }
         public string Description { get; private set; }
         public string SchemeName { get; private set; }
+        public string Password { get; private set; }
 
         internal WorkplaceDatabaseInfo(XmlNode node)
         {
             Server = Attribute(node, "server");
             Description = Attribute(node, "description");
             SchemeName = Attribute(node, "scheme");
+            Password = Attribute(node, "password");
         }
 
         private static string Attribute(XmlNode node, string name)

@@ -76,8 +76,19 @@ namespace Domino.Tests
             DOMINO8.NLS_Save();
             Assert.Contains("n=\"Нет ({0})\"", File.ReadAllText(Path.Combine(Root, "home", "nls_statistic.xml")));
 
+            // A text that the file can't hold stops the publication: the base file and the
+            // personal texts stay as they were, and the error is kept.
+            string baseFile = Path.Combine(Root, "dictionaries", "ru", "base.ru.xml");
+            string before = File.ReadAllText(baseFile);
+            Nls.System.CreateEntry("Бит").DefaultTranslation.LoadDictionaryTranslation(Nls.DictionaryType.PersonalDictionary, "\u0001");
             DOMINO8.NLS_Publicate();
-            Assert.Contains("n=\"Сохранить\" v=\"Saved\"", File.ReadAllText(Path.Combine(Root, "dictionaries", "ru", "base.ru.xml")));
+            Assert.NotEqual(string.Empty, Nls.Error);
+            Assert.Equal(before, File.ReadAllText(baseFile));
+            Assert.Equal("Saved", entry.DefaultTranslation.OperatingTranslation);
+            Nls.System.Entries.Remove("Бит");
+
+            DOMINO8.NLS_Publicate();
+            Assert.Contains("n=\"Сохранить\" v=\"Saved\"", File.ReadAllText(baseFile));
             Assert.Null(entry.DefaultTranslation.OperatingTranslation);
             Assert.Equal("Saved", entry.DefaultTranslation.BaseTranslation);
 
@@ -231,9 +242,13 @@ namespace Domino.Tests
             Assert.True(DOMINO8.IsOptionGranted(7));
             DOMINO8.GrantOption(7, false);
             Assert.False(DOMINO8.IsOptionGranted(7));
+            DOMINO8.GrantOption(9, true);
+            DOMINO8.GrantOption(58327056, false);
             DOMINO8.ResetOptions();
+            Assert.False(DOMINO8.IsOptionGranted(9));
+            Assert.True(DOMINO8.IsOptionGranted(58327056));
             DOMINO8.GrantOption(8, true);
-            Assert.Contains(8, Option.System.StartupOptions);
+            Assert.DoesNotContain(8, Option.System.StartupOptions);
 
             Assert.Equal(917604, Uid.ParseIndex("14.100"));
             Assert.Equal(65538, Uid.ParseIndex("1.2.3"));
@@ -260,6 +275,9 @@ namespace Domino.Tests
             Assert.Null(DOMINO8.Database);
             Assert.Equal(string.Empty, DOMINO8.DatabaseName);
             Assert.Equal(string.Empty, DOMINO8.DatabaseConnectionString);
+            Startup.System.Params["database"] = "main";
+            Assert.Equal("pw", DOMINO8.DatabasePassword);
+            Startup.System.Params.Remove("database");
         }
     }
 }

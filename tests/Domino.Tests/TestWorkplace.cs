@@ -28,7 +28,7 @@ namespace Domino.Tests
             }
             File.WriteAllText(Path.Combine(Root, "workplace.xml"),
                 "<workplace share=\"" + Share + "\" lang=\"ru\" translator=\"tester\" country=\"am\">" +
-                "<databases><database id=\"main\" server=\"db1\" description=\"Main base\" scheme=\"SHOP\"/></databases></workplace>");
+                "<databases><database id=\"main\" server=\"db1\" description=\"Main base\" scheme=\"SHOP\" password=\"pw\"/></databases></workplace>");
             File.WriteAllText(Path.Combine(Share, "workgroup.xml"), "<workgroup/>");
             Write(Path.Combine(Root, "dictionaries", "ru", "base.ru.xml"), Dictionary);
             foreach (var file in new[] { "workplace.xml", "workgroup.xml", "company.xml" })
