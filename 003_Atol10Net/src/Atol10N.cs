@@ -57,12 +57,13 @@ namespace Atol10_Net
         }
 
         /// <summary>
-        /// A valid instance is disposed before a new connection is made. On failure the message
-        /// stays in m_stErrDescription and false is returned.
+        /// Any instance, valid or left over from a failed attempt, is disposed before a new
+        /// connection is made. On failure the message stays in m_stErrDescription and false is
+        /// returned.
         /// </summary>
         public bool Init(int iPort, int iBaudrate)
         {
-            if (IsValid())
+            if (fptr != null)
                 DisposeEcr();
 
             m_bIsValid = false;
@@ -71,9 +72,7 @@ namespace Atol10_Net
             m_stErrDescription = "Ошибка инициализации. АТОЛ.Драйвер ККТ v.10 win32 не установлен.";
             try
             {
-                // Connection is configured and opened only when no driver object exists. An
-                // instance left over from a failed attempt is reused without applying the new port
-                // or baud rate.
+                // No driver object exists here, so a new one is created, configured and opened.
                 if (fptr == null)
                 {
                     try
@@ -227,7 +226,10 @@ namespace Atol10_Net
 
                 return true;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                SetErr("GetFNInfo: " + ex.Message);
+            }
             return false;
         }
 
@@ -449,7 +451,10 @@ namespace Atol10_Net
                 dChangeSum = ChangeSum;
                 return true;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                SetErr("GetCheckInfo: " + ex.Message);
+            }
             return false;
         }
         //---------------------------------------------
@@ -481,13 +486,13 @@ namespace Atol10_Net
                
             }
 
-            // If the document did not close, it is cancelled, and the result then reports whether
-            // the cancel succeeded, not whether the document was made. The caller has to build it
-            // again.
+            // If the document did not close, it is cancelled and the result is false. The caller
+            // has to build it again.
             if (!fptr.getParamBool(Constants.LIBFPTR_PARAM_DOCUMENT_CLOSED))
             {
                 // Документ не закрылся. Требуется его отменить (если это чек) и сформировать заново
-                bResult = fptr.cancelReceipt() == 0;
+                fptr.cancelReceipt();
+                m_stErrDescription = "Документ не закрылся";
                 return bResult;
             }
             bResult = true;
@@ -934,11 +939,11 @@ namespace Atol10_Net
         }
 
         /// <summary>
-        /// This method has no validity check. If it is called before Init succeeds, fptr is null
-        /// and the call throws.
+        /// Before Init succeeds nothing is printed.
         /// </summary>
         public void PrintText(string stText)
         {
+            if (!IsValid()) return;
             fptr.setParam(65536, stText);
             fptr.printText();
         }
@@ -978,11 +983,11 @@ namespace Atol10_Net
         }
 
         /// <summary>
-        /// The QR parameters are set on fptr before PrintCodeImage checks validity, so on an
-        /// uninitialized object this throws instead of returning false.
+        /// On an uninitialized object this returns false.
         /// </summary>
         public bool PrintQRCode(string stLine)
         {
+            if (!IsValid()) return false;
             int iSize = 5;
             fptr.setParam(65538, 1u);
             fptr.setParam(65574, (double)iSize);
@@ -992,7 +997,7 @@ namespace Atol10_Net
         }
 
         /// <summary>
-        /// Maps the caller's barcode codes to driver codes. For example, 1 gives 0 and 4 gives 4.
+        /// Maps the caller's barcode codes to driver codes. For example, 1 gives 1 and 4 gives 6.
         /// Unlisted codes fail with an error message and print nothing.
         /// </summary>
         public bool PrintBarCode(string stLine, int iBarCodeType)
@@ -1001,10 +1006,10 @@ namespace Atol10_Net
             switch (iBarCodeType)
             {
                 case 1://EAN-13 
-                    iBType = 0;
+                    iBType = 1;
                 break;
                 case 2://EAN-8 
-                    iBType = 1;
+                    iBType = 0;
                 break;
                 case 8://UPC-A
                     iBType = 2;
@@ -1016,7 +1021,7 @@ namespace Atol10_Net
                     iBType = 6; 
                 break;
                 case 4://Code 128 
-                    iBType = 4; 
+                    iBType = 6; 
                 break;
                 default:
                     SetErr("Неверный тип штрих-кода");

@@ -117,7 +117,7 @@ namespace Atol.Drivers10.Fptr
         const int BarcodeQr = 11;
         static readonly Dictionary<int, string> BarcodeNames = new Dictionary<int, string>
         {
-            { 0, "EAN-13" }, { 1, "EAN-8" }, { 2, "UPC-A" }, { 3, "UPC-E" }, { 4, "CODE128" }, { 6, "CODE11" }, { BarcodeQr, "QR" }
+            { 0, "EAN-8" }, { 1, "EAN-13" }, { 2, "UPC-A" }, { 3, "UPC-E" }, { 4, "CODE39" }, { 6, "CODE128" }, { BarcodeQr, "QR" }
         };
 
         public enum Error
@@ -539,7 +539,7 @@ namespace Atol.Drivers10.Fptr
                 string name;
                 if (!BarcodeNames.TryGetValue(type, out name))
                     return Fail(Error.BadBarcode, "unknown barcode type");
-                string[] digits = { "12,13", "7,8", "11,12", "6,8" };
+                string[] digits = { "7,8", "12,13", "11,12", "6,8" };
                 if (type < digits.Length && !Regex.IsMatch(code, "^[0-9]{" + digits[type] + "}$"))
                     return Fail(Error.BadBarcode, "the code does not fit " + name);
                 if (code.Length == 0)

@@ -79,6 +79,10 @@ namespace Domino.Tests
             Assert.True(ecr.PrintXReport());
             Assert.True(ecr.DebitCash(50));
             Assert.False(ecr.DebitCash(500));
+            // A receipt still open stops the shift's closing: it is cancelled, and that is no success.
+            Assert.True(ecr.OpenCheck(1, "", "", ""));
+            Assert.False(ecr.CloseSession());
+            Assert.True(ecr.CheckIsClosed());
             Assert.True(ecr.CloseSession());
             Assert.True(ecr.GetStatus(out state, out shift, out open, out receiptNo, out paper));
             Assert.Equal(0, state);
