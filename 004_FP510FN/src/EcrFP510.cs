@@ -41,16 +41,15 @@ namespace FP510FN
         public bool Init(int iPort, int iBaudrate)
         {
             int iStatus;
-            // A working connection is released first, so a second Init reopens with the new port
-            // and speed.
-            if (this.IsValid())
+            // Any connection, working or left by an earlier failed call, is released first, so a
+            // second Init reopens with the new port and speed.
+            if (Ecr != null)
                 DisposeEcr();
             m_bIsValid = false;
             m_stErrDescription = "Экземпляр драйвера ФР FP510 не инициализирован";
             try
             {
-                // Only a null Ecr is created and initialised. An instance left by an earlier
-                // failed call is reused as it is, without calling Init again.
+                // Ecr is null here, so a new one is created and initialised.
                 if (Ecr == null)
                 {
                     Ecr = new EcrCtrl();
@@ -510,8 +509,6 @@ namespace FP510FN
         }
         public bool OpenCheck(uint iType, string stCustomerAddress)
         {
-            // Runs before the validity check, so the line list is emptied even when opening fails.
-            ReceiptItemList.Clear();
             if (!IsValid())
                 return false;
             CloseReport();
@@ -537,6 +534,8 @@ namespace FP510FN
                 }
                 m_Receipt = null;
             }
+            // Emptied only once no receipt is open, so an open receipt keeps its lines for storno.
+            ReceiptItemList.Clear();
             try
             {
                 Fw16.Ecr.EcrOperator op = new Fw16.Ecr.EcrOperator(m_stOperatorName);
@@ -562,9 +561,6 @@ namespace FP510FN
         {
             dCheckSum = dChangeSum = 0;
             sFiscalNumber = sFiscalSignature = "";
-            // Emptied before the checks below, so lines of a receipt that then fails to close
-            // cannot be storned afterwards.
-            ReceiptItemList.Clear();
             if (!IsValid())
                 return false;
 
@@ -634,8 +630,9 @@ namespace FP510FN
                 catch { }
 
                 // Reached only after Complete succeeds. If Complete throws, m_Receipt stays set so
-                // CancelCheck can abort it.
+                // CancelCheck can abort it, and its lines stay for storno.
                 m_Receipt = null;
+                ReceiptItemList.Clear();
 
                 return true;
             }
@@ -800,7 +797,10 @@ namespace FP510FN
             {
                 dAmount = Convert.ToDouble(m_Receipt.Total);
             }
-            catch { }
+            catch (Exception eErr)
+            {
+                SetErr("Ошибка получения итогов по чеку: " + eErr.Message);
+            }
 
             return dAmount;
         }
@@ -908,6 +908,9 @@ namespace FP510FN
             catch (Exception eErr)
             {
                 SetErr("Ошибка закрытия чека: " + eErr.Message);
+                // The correction left open is cancelled, so it does not block the register.
+                try { Ecr.Service.AbortDoc(Fw16.Native.CmdExecutor.DocEndMode.Full); }
+                catch { }
                 return false;
             }
             return true;
@@ -931,7 +934,11 @@ namespace FP510FN
             ClearErr();
 
             // дата причины коррекции строка: dd.MM.yyyy
-            dtReasonDate = DateTime.ParseExact(stReasonDate, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            if (!DateTime.TryParseExact(stReasonDate, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dtReasonDate))
+            {
+                SetErr(String.Format("Ошибка коррекции: неверная дата причины \"{0}\"", stReasonDate));
+                return false;
+            }
 
             try
             {
@@ -1027,6 +1034,9 @@ namespace FP510FN
             catch (Exception eErr)
             {
                 SetErr("Ошибка закрытия чека: " + eErr.Message);
+                // The correction left open is cancelled, so it does not block the register.
+                try { Ecr.Service.AbortDoc(Fw16.Native.CmdExecutor.DocEndMode.Full); }
+                catch { }
                 return false;
             }
             return true;
@@ -1123,7 +1133,7 @@ namespace FP510FN
                             else
                                 Cut();
                             stText = stText.Substring(2);
-                            iInd = stText.IndexOf(stEscCutter, 1);
+                            iInd = stText.IndexOf(stEscCutter, 0);
                             if (iInd < 0)
                                 break;
                         }
@@ -1146,7 +1156,7 @@ namespace FP510FN
                         else
                             Cut();
                         stText = stText.Substring(iInd + 2);
-                        iInd = stText.IndexOf(stEscCutter, 1);
+                        iInd = stText.IndexOf(stEscCutter, 0);
                     }
                     try
                     {
@@ -1244,9 +1254,9 @@ namespace FP510FN
                 }
                 else
                 {
-                //  добавляю в чек
+                //  добавляю в чек или в свой открытый отчет
 
-                    if (m_Receipt == null)
+                    if ((m_Report == null) && (m_Receipt == null))
                     {
                         SetErr("Открыт документ. Необходимо выключить и вновь включить ФР");
                         return false;
@@ -1256,17 +1266,19 @@ namespace FP510FN
 
                 // Code page 866 when bOEM is set, otherwise 1251. Each line read is printed
                 // through PrintTextLine, so cut markers in the file also cut.
-                System.IO.StreamReader file = new System.IO.StreamReader(stFileName, bOEM ? System.Text.Encoding.GetEncoding(866) : System.Text.Encoding.GetEncoding(1251));
-                string stLine;
-                while ((stLine = file.ReadLine()) != null)
+                using (System.IO.StreamReader file = new System.IO.StreamReader(stFileName, bOEM ? System.Text.Encoding.GetEncoding(866) : System.Text.Encoding.GetEncoding(1251)))
                 {
-                    // PrintTextLine turns this back into one line. An empty file line becomes
-                    // "\r\n", splits to "\r", and prints as an empty line, so blank lines in a
-                    // file are kept, unlike in PrintText.
-                    stLine += "\r\n";
-                    PrintTextLine(stLine);
+                    string stLine;
+                    while ((stLine = file.ReadLine()) != null)
+                    {
+                        // PrintTextLine turns this back into one line. An empty file line becomes
+                        // "\r\n", splits to "\r", and prints as an empty line, so blank lines in a
+                        // file are kept, unlike in PrintText.
+                        stLine += "\r\n";
+                        PrintTextLine(stLine);
+                    }
+                    file.Close();
                 }
-                file.Close();
                 return true;
             }
             catch (Exception eErr) { SetErr(String.Format("Ошибка печати файла {0}: {1}", stFileName, eErr.Message)); return false; }
@@ -1442,12 +1454,12 @@ namespace FP510FN
         }
 
         /// <summary>
-        /// Static, so every instance in the process shares one list. Keys are line positions in the
-        /// current receipt, counted from 0 in the order AddCheckLine added them. StornoCheckLine
-        /// passes that key to the device, so the list has to stay in step with the entries added to
-        /// m_Receipt. OpenCheck and CloseCheck empty it.
+        /// One list per instance. Keys are line positions in the current receipt, counted from 0 in
+        /// the order AddCheckLine added them. StornoCheckLine passes that key to the device, so the
+        /// list has to stay in step with the entries added to m_Receipt. OpenCheck and CloseCheck
+        /// empty it.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<int, ReceiptItem> ReceiptItemList = new System.Collections.Generic.Dictionary<int, ReceiptItem>();
+        private System.Collections.Generic.Dictionary<int, ReceiptItem> ReceiptItemList = new System.Collections.Generic.Dictionary<int, ReceiptItem>();
         #endregion
     }
 }

@@ -37,9 +37,9 @@ namespace Domino.Tests
             Assert.Equal("", ecr.GetSerialNO());
             Assert.False(ecr.GetStatus(out a, out open, out b, out paper));
             Assert.Contains("не инициализирован", ecr.GetErrDescription());
-            Assert.False(new EcrFP510().Init(0, 9600));
-
-            Assert.True(ecr.Init(3, 115200));
+            // A failed Init leaves nothing behind that stops the next one.
+            Assert.False(ecr.Init(0, 9600));
+            Assert.True(ecr.Init(3, 115200), ecr.GetErrDescription());
             Assert.Equal("051000000003", ecr.GetSerialNO());
             Assert.EndsWith("00000003", ecr.GetRegisterNO());
             Assert.NotEqual("", ecr.GetFNVersion());
@@ -170,6 +170,8 @@ namespace Domino.Tests
             Start(2);
             Assert.False(ecr.PrintCheckCorrection(2, 1, 100, 0, 0, 0, 0, 100, 0, 0, 0, 0, 0, true, "01.12.2026"));
             Assert.Contains("неверный тип чека 2", ecr.GetErrDescription());
+            Assert.False(ecr.PrintCheckCorrection(1, 1, 100, 0, 0, 0, 0, 100, 0, 0, 0, 0, 0, true, "2026-12-01"));
+            Assert.Contains("неверная дата причины", ecr.GetErrDescription());
             Assert.True(ecr.PrintCheckCorrection(1, 1, 100, 20, 0, 0, 0, 100, 20, 0, 0, 0, 0, true, "01.12.2026", "Order", "7"), ecr.GetErrDescription());
             Assert.Contains("CORRECTION Sale: Instruction 7 01.12.2026 Order", tape.ToString());
             ecr.Dispose();
@@ -214,7 +216,7 @@ namespace Domino.Tests
             File.WriteAllText(ansi, "Привет 1251", Encoding.GetEncoding(1251));
             Assert.True(ecr.Init(7, 9600));
             Assert.True(ecr.PrintText("A\u001BiB\n\nC"), ecr.GetErrDescription());
-            Assert.True(ecr.Cut(), ecr.GetErrDescription());
+            // The file goes on in the text's own report.
             Assert.True(ecr.PrintFile(oem, true), ecr.GetErrDescription());
             Assert.True(ecr.Cut());
             Assert.True(ecr.PrintFile(ansi, false), ecr.GetErrDescription());
@@ -233,9 +235,9 @@ namespace Domino.Tests
             Assert.False(ecr.PrintBarCode("12", 1));
 
             string cut = "-------- cut --------";
-            Assert.Equal(string.Join("|", "A", cut, "B", "C", cut, "Привет 866", "", "конец", cut, "Привет 1251", "[drawer opened]", "[Qr] https://example.com",
+            Assert.Equal(string.Join("|", "A", cut, "B", "C", "Привет 866", "", "конец", cut, "Привет 1251", "[drawer opened]", "[Qr] https://example.com",
                 "[Ean13] 4600000000008", "[Code128] Abc-1", "[Interleaved2Of5] 1234", "[Code39] CODE 39", "[Codabar] A123B", "[UPC_A] 012345678905"),
-                string.Join("|", tape.ToString().Replace("\r", "").Split('\n'), 1, 18));
+                string.Join("|", tape.ToString().Replace("\r", "").Split('\n'), 1, 17));
         }
     }
 }
