@@ -148,7 +148,7 @@ namespace Domino
 
 			//-------------------------------------------------
 
-			public bool HasOperаtingTranslation {
+			public bool HasOperatingTranslation {
 			  get {
 				  return !String.IsNullOrEmpty(DefaultTranslation.OperatingTranslation);
 			  }

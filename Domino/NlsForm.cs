@@ -130,7 +130,7 @@ namespace Domino
 				case ColumnIndex.Context: e.Value = entry.HasContextTranslations(Query.Context); break;
 				case ColumnIndex.Translation:
 					// Blue marks a row that shows a translation without an operating one.
-					if (entry.HasOperаtingTranslation || !entry.HasTranslation()) Table[e.ColumnIndex,e.RowIndex].Style.ForeColor = Color.Black;
+					if (entry.HasOperatingTranslation || !entry.HasTranslation()) Table[e.ColumnIndex,e.RowIndex].Style.ForeColor = Color.Black;
 					else Table[e.ColumnIndex,e.RowIndex].Style.ForeColor = Color.Blue;
 					e.Value = entry.GetTranslation(Query.Context);
 					break;
