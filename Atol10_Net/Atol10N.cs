@@ -161,11 +161,11 @@ namespace Atol10_Net
                 string stFNSerialNumber = fptr.getParamString(Constants.LIBFPTR_PARAM_SERIAL_NUMBER);
                 string stFNVersion = fptr.getParamString(65636);
                 uint iFNExpireMonths = fptr.getParamInt(65635);
-                uint iFNResourseExpired = fptr.getParamInt(65648);
-                uint iFNResourseRestProcent = fptr.getParamInt(65720);
+                uint iFNResourceExpired = fptr.getParamInt(65648);
+                uint iFNResourceRestPercent = fptr.getParamInt(65720);
                 bool bFNMemoryOverflow = fptr.getParamBool(65686);
                 bool bFNCurrentDocIsOpened = fptr.getParamBool(65687);
-                bool bFNShiftSatateOpened = fptr.getParamBool(65688);
+                bool bFNShiftStateOpened = fptr.getParamBool(65688);
                 bool bFNIsReadOnly = fptr.getParamBool(65689);
                 bool bFNIsWearingOut = fptr.getParamBool(65690);
                 return stFNVersion;
@@ -183,11 +183,11 @@ namespace Atol10_Net
                 string stFNSerialNumber = fptr.getParamString(Constants.LIBFPTR_PARAM_SERIAL_NUMBER);
                 string stFNVersion = fptr.getParamString(65636);
                 uint iFNExpireMonths = fptr.getParamInt(65635);
-                uint iFNResourseExpired = fptr.getParamInt(65648);
-                uint iFNResourseRestProcent = fptr.getParamInt(65720);
+                uint iFNResourceExpired = fptr.getParamInt(65648);
+                uint iFNResourceRestPercent = fptr.getParamInt(65720);
                 bool bFNMemoryOverflow = fptr.getParamBool(65686);
                 bool bFNCurrentDocIsOpened = fptr.getParamBool(65687);
-                bool bFNShiftSatateOpened = fptr.getParamBool(65688);
+                bool bFNShiftStateOpened = fptr.getParamBool(65688);
                 bool bFNIsReadOnly = fptr.getParamBool(65689);
                 bool bFNIsWearingOut = fptr.getParamBool(65690);
                 return stFNSerialNumber;
@@ -335,7 +335,7 @@ namespace Atol10_Net
                      iSubMode,
                      iReceiptLineLength,
                      iReceiptLineLengthPix;
-                double dReceiptReceiptSum;
+                double dReceiptSum;
                 bool   bPaperPresent,
                        bPaperNearEnd,
                        bFiscal,
@@ -372,7 +372,7 @@ namespace Atol10_Net
                 iSubMode = fptr.getParamInt(65596);
                 iReceiptLineLength = fptr.getParamInt(65601);
                 iReceiptLineLengthPix = fptr.getParamInt(65602);
-                dReceiptReceiptSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_RECEIPT_SUM);
+                dReceiptSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_RECEIPT_SUM);
                 bFiscal = fptr.getParamBool(65591);
                 bFNFiscal = fptr.getParamBool(65662);
                 bFNPresent = fptr.getParamBool(65707);

@@ -205,7 +205,7 @@ namespace Domino.Run{
 		public bool TryGetProductFile(Product product, out string file_path, out ProductVersion file_version){
 			file_path= string.Empty;
 			file_version= ProductVersion.Empty;
-			string realease_str= string.Empty;
+			string release_str= string.Empty;
 			string file_name= string.Empty;
 			ProductVersion release_version= ProductVersion.Empty;
 			try{
@@ -218,7 +218,7 @@ namespace Domino.Run{
 					// found highter release version
 					if(prod_version > release_version){
 						release_version= prod_version;
-						realease_str= item0.Name;
+						release_str= item0.Name;
 					}                    
 				}
 				// With no directory version inside the supported range, or a Minor of
@@ -226,7 +226,7 @@ namespace Domino.Run{
 				if(ProductVersion.IsNullOrEmpty(release_version) || release_version.Minor==int.MinValue)
 					return false;
 				// search for highter file version supported
-				FtpItem[] items1= ftp.GetDirectoryList(Timeout, GetPath("product", product.Name, realease_str));
+				FtpItem[] items1= ftp.GetDirectoryList(Timeout, GetPath("product", product.Name, release_str));
 				foreach(FtpItem item1 in items1.Where(f => f.ItemType==FtpItemType.File)){
 					ProductVersion file_ver= ProductVersion.ZipFileVersion(item1.Name);
 					if(!product.Version.Contain(file_ver)) continue;
@@ -239,7 +239,7 @@ namespace Domino.Run{
 				}
 				// we have a valid candidate: set out parameters return true;
 				if(release_version.Completed){
-					file_path= GetPath("product",product.Name,realease_str,file_name);
+					file_path= GetPath("product",product.Name,release_str,file_name);
 					file_version= release_version;
 					return true;
 				}

@@ -12,7 +12,7 @@ namespace Domino.Run
         /// When an existing log is larger than this many bytes (100,000), it is moved to .bak at
         /// startup and a fresh log is started.
         /// </summary>
-        const int MaxFileLenght = 100*1000;
+        const int MaxFileLength = 100*1000;
         private static string log_path = null;
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace Domino.Run
                 log_file = new FileInfo(LogPath(name + ".log"));
                 if (log_file.Exists)
                 {
-                    if (log_file.Length > MaxFileLenght)
+                    if (log_file.Length > MaxFileLength)
                     {
                         // The copy overwrites any earlier .bak, so only one previous generation is
                         // kept. Create() then truncates the live file.

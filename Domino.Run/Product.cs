@@ -178,13 +178,13 @@ namespace Domino.Run
             }
         }
 
-        public delegate string[] GetDirectiories(params string[] paths);
+        public delegate string[] GetDirectories(params string[] paths);
 	
         /// <summary>
         /// Does the same two-level search as find_latest_version, but gets directory names from the
         /// supplied callback, which receives path segments like ("product", Name[, platform]).
         /// </summary>
-        public ProductVersion FindLatestVersion(GetDirectiories get_directories)
+        public ProductVersion FindLatestVersion(GetDirectories get_directories)
         {
             ProductVersion ver = ProductVersion.Empty;
             try

@@ -290,9 +290,9 @@ namespace Domino
 		public static class Word {
 			public const String ContextElement="ctx";
 			public const String EntryElement="p";
-			public const String NameAttibute="n";
-			public const String AcessTimeAttibute="a";
-			public const String ValueAttibute="v";
+			public const String NameAttribute="n";
+			public const String AccessTimeAttribute="a";
+			public const String ValueAttribute="v";
 		}
 
 
@@ -342,7 +342,7 @@ namespace Domino
 		/// <summary>
 		/// Statistics are written at most once every 10 seconds through FixChangeStatistic.
 		/// </summary>
-		private TimeSpan ChnagePeriod=TimeSpan.FromSeconds(10);
+		private TimeSpan ChangePeriod=TimeSpan.FromSeconds(10);
 		private DateTime StatisticChangeTime=DateTime.MinValue;
 		public long CurrentCtx=0;
 
@@ -468,8 +468,8 @@ namespace Domino
 		//-------------------------------------------------
 
 		private void FixChangeStatistic() { // other storage types
-			// Skips the write when the last statistics save was within ChnagePeriod.
-			if(DateTime.Now>StatisticChangeTime+ChnagePeriod)
+			// Skips the write when the last statistics save was within ChangePeriod.
+			if(DateTime.Now>StatisticChangeTime+ChangePeriod)
 				SaveStatistic();
 		}
 
@@ -599,8 +599,8 @@ namespace Domino
 					long s;
 					while(xml.Read()) {
 						if(xml.IsStartElement(Word.EntryElement)) {
-							n=xml.GetAttribute(Word.NameAttibute);
-							v=xml.GetAttribute(Word.ValueAttibute);
+							n=xml.GetAttribute(Word.NameAttribute);
+							v=xml.GetAttribute(Word.ValueAttribute);
 							// A "p" without a name or value resets the current entry, so the "ctx"
 							// elements after it are ignored.
 							if(String.IsNullOrEmpty(n) || String.IsNullOrEmpty(v)) {
@@ -609,8 +609,8 @@ namespace Domino
 							}
 							name=CreateEntry(n);
 							name.DefaultTranslation.LoadDictionaryTranslation(DictionaryIndex,v);
-						} else if (xml.IsStartElement(Word.ContextElement) && name!=null && long.TryParse(xml.GetAttribute(Word.NameAttibute),out s)) {
-							v=xml.GetAttribute(Word.ValueAttibute);
+						} else if (xml.IsStartElement(Word.ContextElement) && name!=null && long.TryParse(xml.GetAttribute(Word.NameAttribute),out s)) {
+							v=xml.GetAttribute(Word.ValueAttribute);
 							if(!String.IsNullOrEmpty(v))
 								name.CreateDictionaryTranslations(s).LoadDictionaryTranslation(DictionaryIndex,v);
 						}
@@ -632,12 +632,12 @@ namespace Domino
 						if(xml.IsStartElement(Word.EntryElement)) {
 							// A "p" with no name attribute passes null to CreateEntry; the exception
 							// is swallowed by the catch and loading stops.
-							e=CreateEntry(xml.GetAttribute(Word.NameAttibute));
+							e=CreateEntry(xml.GetAttribute(Word.NameAttribute));
 						} else if (xml.IsStartElement("s") && e!=null) {
 							long context;
 							DateTime timestamp;
-							if(long.TryParse(xml.GetAttribute(Word.NameAttibute),out context) 
-								&& DateTime.TryParse(xml.GetAttribute(Word.AcessTimeAttibute),out timestamp)) {
+							if(long.TryParse(xml.GetAttribute(Word.NameAttribute),out context) 
+								&& DateTime.TryParse(xml.GetAttribute(Word.AccessTimeAttribute),out timestamp)) {
 								e.SetStatistic(context,timestamp);
 							}
 						}
@@ -661,11 +661,11 @@ namespace Domino
 					foreach(Entry e in GLOBAL.Entries.Values ) {
 						if(e.Statistic!=null) {
 							w.WriteStartElement(Word.EntryElement);
-							w.WriteAttributeString(Word.NameAttibute,e.Name);
+							w.WriteAttributeString(Word.NameAttribute,e.Name);
 							foreach(KeyValuePair<long, DateTime> p in e.Statistic) {
 								w.WriteStartElement("s");
-								w.WriteAttributeString(Word.NameAttibute,p.Key.ToString());
-								w.WriteAttributeString(Word.AcessTimeAttibute,p.Value.ToString());
+								w.WriteAttributeString(Word.NameAttribute,p.Key.ToString());
+								w.WriteAttributeString(Word.AccessTimeAttribute,p.Value.ToString());
 								w.WriteEndElement();
 							} // statistic
 							w.WriteEndElement();

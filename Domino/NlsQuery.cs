@@ -13,7 +13,7 @@ namespace Domino
 
     // ---- context ----
     long[] ContextConditionValues = { -1, 10, 0 }; // Unknown = -1, Undefined = 0
-    int ContextConditionIndexCurrentryForm = 3;
+    int ContextConditionIndexCurrentForm = 3;
     static string Translate(string name)
     {
       return Nls.Translate(name, 10);
@@ -48,7 +48,7 @@ namespace Domino
       // Index 3 ("last form") has no slot in ContextConditionValues and takes the live
       // nls.CurrentCtx instead. When CurrentCtx is 0, the count drops to 3, so index 3 can never
       // be reached here.
-      if (_ContextConditionIndex == ContextConditionIndexCurrentryForm) { QueryContext = nls.CurrentCtx; } else { QueryContext = ContextConditionValues[_ContextConditionIndex]; }
+      if (_ContextConditionIndex == ContextConditionIndexCurrentForm) { QueryContext = nls.CurrentCtx; } else { QueryContext = ContextConditionValues[_ContextConditionIndex]; }
     }
     public int ContextConditionIndex
     {
@@ -58,7 +58,7 @@ namespace Domino
         _ContextConditionIndex = value;
         // Callers must pass an index below ContextConditionCount. Index 3 is valid only through
         // the CurrentCtx branch, and anything above 3 overflows ContextConditionValues.
-        if (_ContextConditionIndex == ContextConditionIndexCurrentryForm) { QueryContext = nls.CurrentCtx; } else { QueryContext = ContextConditionValues[_ContextConditionIndex]; }
+        if (_ContextConditionIndex == ContextConditionIndexCurrentForm) { QueryContext = nls.CurrentCtx; } else { QueryContext = ContextConditionValues[_ContextConditionIndex]; }
         Save();
       }
     }

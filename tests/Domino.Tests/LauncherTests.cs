@@ -166,7 +166,7 @@ namespace Domino.Tests
         [Fact]
         public void VersionSearchGoesIntoTheNewestPlatform()
         {
-            Product.GetDirectiories dirs = paths =>
+            Product.GetDirectories dirs = paths =>
             {
                 switch (string.Join("/", paths))
                 {
