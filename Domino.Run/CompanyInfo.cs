@@ -210,15 +210,15 @@ namespace Domino.Run{
 			ProductVersion release_version= ProductVersion.Empty;
 			try{
 				// serch for prepared release (directory 'revs')
-				FtpItem[] items0= ftp.GetDirectoryList(Timeout, GetPath("product", product.Name));
-				foreach(FtpItem item0 in items0.Where(d => d.ItemType==FtpItemType.Directory)){
-					ProductVersion prod_version= new ProductVersion(item0.Name);
+				FtpItem[] release_dirs= ftp.GetDirectoryList(Timeout, GetPath("product", product.Name));
+				foreach(FtpItem release_dir in release_dirs.Where(d => d.ItemType==FtpItemType.Directory)){
+					ProductVersion prod_version= new ProductVersion(release_dir.Name);
 					// product version not contained in supported range
 					if(!product.Version.Contain(prod_version)) continue;
 					// found highter release version
 					if(prod_version > release_version){
 						release_version= prod_version;
-						release_str= item0.Name;
+						release_str= release_dir.Name;
 					}                    
 				}
 				// With no directory version inside the supported range, or a Minor of
@@ -226,15 +226,15 @@ namespace Domino.Run{
 				if(ProductVersion.IsNullOrEmpty(release_version) || release_version.Minor==int.MinValue)
 					return false;
 				// search for highter file version supported
-				FtpItem[] items1= ftp.GetDirectoryList(Timeout, GetPath("product", product.Name, release_str));
-				foreach(FtpItem item1 in items1.Where(f => f.ItemType==FtpItemType.File)){
-					ProductVersion file_ver= ProductVersion.ZipFileVersion(item1.Name);
+				FtpItem[] release_files= ftp.GetDirectoryList(Timeout, GetPath("product", product.Name, release_str));
+				foreach(FtpItem release_file in release_files.Where(f => f.ItemType==FtpItemType.File)){
+					ProductVersion file_ver= ProductVersion.ZipFileVersion(release_file.Name);
 					if(!product.Version.Contain(file_ver)) continue;
 					// A file counts only if its version is above the release directory's version,
 					// so file_name stays empty when no file qualifies.
 					if(file_ver>release_version){
 						release_version= file_ver;
-						file_name= item1.Name;
+						file_name= release_file.Name;
 					}
 				}
 				// we have a valid candidate: set out parameters return true;

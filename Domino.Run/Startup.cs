@@ -81,11 +81,11 @@ namespace Domino.Run
 	    {
             // The array holds '=', so arguments are split at the first '=' into key and value. The
             // key is lower-cased and the value keeps its case.
-            char[] colon = { '=' };
+            char[] separator = { '=' };
 
             foreach (var cmd in Environment.GetCommandLineArgs())
             {
-                var items = cmd.Split(colon, 2);
+                var items = cmd.Split(separator, 2);
 
                 if (items.Length == 2)
                 {

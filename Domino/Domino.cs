@@ -198,7 +198,7 @@ namespace Domino {
 		//-------------------------------------------------
 
 		public static void GrantOption(int option, bool granted) {
-			Option.GrandOption(option,granted);
+			Option.GrantOption(option,granted);
 		}
 
 		//-------------------------------------------------

@@ -591,10 +591,10 @@ namespace Domino
 		}
 		//-------------------------------------------------
 
-		private void LoadDictionary(DictionaryType DictionaryIndex, String filename) {
+		private void LoadDictionary(DictionaryType type, String filename) {
 			try {
 				using(XmlReader xml=XmlReader.Create(filename)) {
-					Entry name= null;
+					Entry entry= null;
 					String n, v;
 					long s;
 					while(xml.Read()) {
@@ -604,15 +604,15 @@ namespace Domino
 							// A "p" without a name or value resets the current entry, so the "ctx"
 							// elements after it are ignored.
 							if(String.IsNullOrEmpty(n) || String.IsNullOrEmpty(v)) {
-								name=null;
+								entry=null;
 								continue;
 							}
-							name=CreateEntry(n);
-							name.DefaultTranslation.LoadDictionaryTranslation(DictionaryIndex,v);
-						} else if (xml.IsStartElement(Word.ContextElement) && name!=null && long.TryParse(xml.GetAttribute(Word.NameAttribute),out s)) {
+							entry=CreateEntry(n);
+							entry.DefaultTranslation.LoadDictionaryTranslation(type,v);
+						} else if (xml.IsStartElement(Word.ContextElement) && entry!=null && long.TryParse(xml.GetAttribute(Word.NameAttribute),out s)) {
 							v=xml.GetAttribute(Word.ValueAttribute);
 							if(!String.IsNullOrEmpty(v))
-								name.CreateDictionaryTranslations(s).LoadDictionaryTranslation(DictionaryIndex,v);
+								entry.CreateDictionaryTranslations(s).LoadDictionaryTranslation(type,v);
 						}
 					}
 					xml.Close();

@@ -38,7 +38,7 @@ namespace Domino
 			InitializeComponent();
 
 			Text = Translate("Словарь пеерводов (" + Nls.UntranslatedString(nls.OperatingFileName) + ")");
-			Table.CellValidating += new DataGridViewCellValidatingEventHandler(dataGridView1_CellValidating);
+			Table.CellValidating += new DataGridViewCellValidatingEventHandler(Table_CellValidating);
 			Table.CellValueNeeded += new DataGridViewCellValueEventHandler(OnCellValueNeeded);
 			Table.CellValuePushed += new DataGridViewCellValueEventHandler(OnCellValuePushed);
 			Table.CellContentClick += new DataGridViewCellEventHandler(Table_CellContentClick);
@@ -80,7 +80,7 @@ namespace Domino
 
 			EntryAccessTime.HeaderText = Translate("Когда");
 			ColumnTranslationType.HeaderText = Translate("Контекстный перевод");
-			EntryTransaltion.HeaderText = Translate("Перевод");
+			EntryTranslation.HeaderText = Translate("Перевод");
 			ClearStatisticButton.Text = Translate("Очистить статистику");
 			EntryName.HeaderText = Translate("Оригинальная фраза");
 			PublicateButton.Text = Translate("Публиковать");
@@ -172,7 +172,7 @@ namespace Domino
 			}
 		}
 
-		private void dataGridView1_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
+		private void Table_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
 		{
 		}
 
@@ -199,7 +199,7 @@ namespace Domino
 			this.EntryAccessTime = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			this.EntryName = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			this.ColumnTranslationType = new System.Windows.Forms.DataGridViewCheckBoxColumn();
-			this.EntryTransaltion = new System.Windows.Forms.DataGridViewTextBoxColumn();
+			this.EntryTranslation = new System.Windows.Forms.DataGridViewTextBoxColumn();
 			this.TranslateConditionBox = new System.Windows.Forms.ComboBox();
 			this.ContextConditionBox = new System.Windows.Forms.ComboBox();
 			this.AccessConditionBox = new System.Windows.Forms.ComboBox();
@@ -236,7 +236,7 @@ namespace Domino
             this.EntryAccessTime,
             this.EntryName,
             this.ColumnTranslationType,
-            this.EntryTransaltion});
+            this.EntryTranslation});
 			dataGridViewCellStyle2.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
 			dataGridViewCellStyle2.BackColor = System.Drawing.SystemColors.Window;
 			dataGridViewCellStyle2.Font = new System.Drawing.Font("Microsoft Sans Serif", 10F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(204)));
@@ -285,10 +285,11 @@ namespace Domino
 			this.ColumnTranslationType.Resizable = System.Windows.Forms.DataGridViewTriState.True;
 			this.ColumnTranslationType.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.Automatic;
 			// 
-			// EntryTransaltion
+			// EntryTranslation
 			// 
-			this.EntryTransaltion.HeaderText = "EntryTransaltion";
-			this.EntryTransaltion.Name = "EntryTransaltion";
+			this.EntryTranslation.HeaderText = "EntryTransaltion";
+			// The saved column width is keyed by this name, so it keeps its old spelling.
+			this.EntryTranslation.Name = "EntryTransaltion";
 			// 
 			// TranslateConditionBox
 			// 
@@ -433,7 +434,7 @@ namespace Domino
 		private System.Windows.Forms.DataGridViewTextBoxColumn EntryAccessTime;
 		private System.Windows.Forms.DataGridViewTextBoxColumn EntryName;
 		private System.Windows.Forms.DataGridViewCheckBoxColumn ColumnTranslationType;
-		private System.Windows.Forms.DataGridViewTextBoxColumn EntryTransaltion;
+		private System.Windows.Forms.DataGridViewTextBoxColumn EntryTranslation;
 		private System.Windows.Forms.Button PublicateButton;
 	}
 }

@@ -49,14 +49,14 @@ namespace Domino
     public HashSet<int> StartupOptions = new HashSet<int>();
 
     public static bool IsOptionGranted(int option) { return System.Options.Contains(option); }
-    public static void GrandOption(int option, bool granted)
+    public static void GrantOption(int option, bool granted)
     {
       var options = System.Options;
       if (granted) { options.Add(option); } else { options.Remove(option); }
     }
     public static void ResetOptions()
     {
-      // The session gets a copy of the startup options, so later GrandOption calls leave
+      // The session gets a copy of the startup options, so later GrantOption calls leave
       // StartupOptions as they are.
       System.Options = new HashSet<int>(System.StartupOptions);
     }

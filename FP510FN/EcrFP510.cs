@@ -476,8 +476,8 @@ namespace FP510FN
             // is aborted, and with none open the call succeeds.
             if (m_Receipt == null)
             {
-                int iRes;
-                if (!GetStatus(out iRes, out bool bDocOpen, out int iErr, out bool bPaperErr))
+                int iSessionStatus;
+                if (!GetStatus(out iSessionStatus, out bool bDocOpen, out int iDocOpenType, out bool bPaperOut))
                     return false;
                 if (bDocOpen)
                 {
@@ -524,8 +524,8 @@ namespace FP510FN
             // reference and is dropped.
             if (m_Receipt != null)
             {
-                int iRes;
-                if (!GetStatus(out iRes, out bool bDocOpen, out int iErr, out bool bPaperErr))
+                int iSessionStatus;
+                if (!GetStatus(out iSessionStatus, out bool bDocOpen, out int iDocOpenType, out bool bPaperOut))
                     return false;
                 if (bDocOpen)
                 {
@@ -1186,12 +1186,12 @@ namespace FP510FN
             {
                 int st;
                 bool paper;
-                int ses;
+                int docType;
                 bool doc;
                 // The return value is ignored. If the status read fails, the outs keep their
                 // defaults (no paper flag, no open document) and printing goes ahead as if nothing
                 // were open.
-                GetStatus(out st, out doc, out ses, out paper);
+                GetStatus(out st, out doc, out docType, out paper);
                 if (paper)
                 {
                     SetErr("В принтере кончилась бумага");
@@ -1235,7 +1235,7 @@ namespace FP510FN
             }
             try
             {
-                if (!GetStatus(out int st, out bool doc, out int ses, out bool paper))
+                if (!GetStatus(out int st, out bool doc, out int docType, out bool paper))
                     return false;
 
                 if (paper)
