@@ -41,8 +41,8 @@ namespace Domino.Run
         public void Refresh()
         {
             root = workplace.Xml.GetProp("share");
-            // When Type is 2 the share is not read, and the local copy is loaded as is.
-            if (workplace.Type != 2)
+            // A single workplace reads no share, and the local copy is loaded as is.
+            if (workplace.Type != Workplace.TypeSingle)
                 DownloadFile(Xml.FileName);
             Xml.Load();
         }
@@ -51,7 +51,7 @@ namespace Domino.Run
         {
             // The share copy is updated only when Xml.Save returns true.
             if (Xml.Save())
-                if (workplace.Type != 2)
+                if (workplace.Type != Workplace.TypeSingle)
                     UploadFile(Xml.FileName);
         }
 

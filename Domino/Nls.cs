@@ -344,7 +344,7 @@ namespace Domino
 		/// </summary>
 		private TimeSpan ChangePeriod=TimeSpan.FromSeconds(10);
 		private DateTime StatisticChangeTime=DateTime.MinValue;
-		public long CurrentCtx=0;
+		public long CurrentCtx=Context.CommonFormContext;
 
 		//-------------------------------------------------
 

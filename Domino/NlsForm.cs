@@ -23,7 +23,7 @@ namespace Domino
 		};
 
 		string Translate(string name) {
-			return Nls.Translate(name, 10);
+			return Nls.Translate(name, Nls.Context.TranslatorFormContext);
 		}
 
 		List<Nls.Entry> entries = new List<Nls.Entry>();
@@ -113,7 +113,7 @@ namespace Domino
 			Table.AllowUserToAddRows = false;
 			// A single entry with an empty Name disables the grid, and its cells stay blank.
 			if (entries.Count == 1 && string.IsNullOrEmpty(entries[0].Name)) Table.Enabled = false; else Table.Enabled = true;
-			if (Query.Context == -1) ColumnTranslationType.Visible = false;
+			if (Query.Context == Nls.Context.UnknownContext) ColumnTranslationType.Visible = false;
 			else ColumnTranslationType.Visible = true;
 		}
 
@@ -149,7 +149,7 @@ namespace Domino
 					// context translation there. Otherwise it goes to context -1. A cleared cell
 					// passes null.
 					if (entry.HasContextTranslations(Query.Context)) entry.ChangeOperatingTranslation(Query.Context, e.Value != null ? e.Value.ToString() : null);
-					else entry.ChangeOperatingTranslation(-1, e.Value != null ? e.Value.ToString() : null);
+					else entry.ChangeOperatingTranslation(Nls.Context.UnknownContext, e.Value != null ? e.Value.ToString() : null);
 					break;
 			}
 			Table.InvalidateRow(e.RowIndex);

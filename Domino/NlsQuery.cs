@@ -9,14 +9,14 @@ namespace Domino
     Nls nls = Nls.System;
     CfgObject config = CfgObject.Create("nls_query");
 
-    long QueryContext = -1; // query context Unknown = -1/Undefined = 0
+    long QueryContext = Nls.Context.UnknownContext; // query context Unknown = -1/Undefined = 0
 
     // ---- context ----
-    long[] ContextConditionValues = { -1, 10, 0 }; // Unknown = -1, Undefined = 0
+    long[] ContextConditionValues = { Nls.Context.UnknownContext, Nls.Context.TranslatorFormContext, Nls.Context.CommonFormContext }; // Unknown = -1, Undefined = 0
     int ContextConditionIndexCurrentForm = 3;
     static string Translate(string name)
     {
-      return Nls.Translate(name, 10);
+      return Nls.Translate(name, Nls.Context.TranslatorFormContext);
     }
     string[] ContextConditionName = { "Не важно", "Переводчик", "Общий контекст", "Последняя форма" };
     /// <summary>
@@ -40,7 +40,7 @@ namespace Domino
       // The name list is longer than the values array by one. The extra last name is the "last
       // form" choice, which is offered only when a current context exists.
       ContextConditionCount = ContextConditionName.Length;
-      if (nls.CurrentCtx == 0) { --ContextConditionCount; }
+      if (nls.CurrentCtx == Nls.Context.CommonFormContext) { --ContextConditionCount; }
       _ContextConditionIndex = (int)config.GetLong("ContextCondition");
       // An out-of-range stored index goes through the setter, so index 0 (the first condition)
       // takes effect and QueryContext is recomputed from it.
@@ -82,7 +82,7 @@ namespace Domino
     {
       // A value of -1 switches off context filtering. Any other value, including 0, requires
       // statistics or translations in that context.
-      if (QueryContext == -1) { return true; } // QueryContext == -1 is default 'not define'
+      if (QueryContext == Nls.Context.UnknownContext) { return true; } // QueryContext == -1 is default 'not define'
       return e.HasStatistic(QueryContext) || e.HasContextTranslations(QueryContext);
     }
     // ---- translate condition ----
