@@ -79,11 +79,10 @@ namespace Atol10_Net
                     {
                         fptr = new Fptr();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         return false;
                     }
-                    int i;
 
                     // Settings are passed as JSON. For example, port 3 at 115200 gives "ComFile":
                     // "COM3", "BaudRate": 115200.
@@ -94,13 +93,13 @@ namespace Atol10_Net
                                    "\"BaudRate\": " + iBaudrate +
                                  "}";
 
-                    if ((i = fptr.setSettings(stConfig)) != 0)
+                    if (fptr.setSettings(stConfig) != 0)
                     {
                         m_stErrDescription = "Ошибка настройки ФР Atol10";
                         return false;
                     }
 
-                    if ((i = fptr.open()) != 0)
+                    if (fptr.open() != 0)
                     {
                         m_stErrDescription = "Ошибка установки соединения с ФР Atol10";
                         return false;
@@ -435,20 +434,16 @@ namespace Atol10_Net
             try
             {
                 uint DocumentNo;
-                double Summ,
-                       Remainder,
-                       ChangeSum;
+                double Remainder;
                 if (!IsValid()) return false;
                 fptr.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, Constants.LIBFPTR_DT_RECEIPT_STATE);
                 fptr.queryData();
                 iCheckType = (int)fptr.getParamInt(Constants.LIBFPTR_PARAM_RECEIPT_TYPE);
                 iCheckNo = (int)fptr.getParamInt(Constants.LIBFPTR_PARAM_RECEIPT_NUMBER);
                 DocumentNo = fptr.getParamInt(Constants.LIBFPTR_PARAM_DOCUMENT_NUMBER);
-                Summ = fptr.getParamDouble(Constants.LIBFPTR_PARAM_RECEIPT_SUM);
-                dCheckSum = Summ;
+                dCheckSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_RECEIPT_SUM);
                 Remainder = fptr.getParamDouble(Constants.LIBFPTR_PARAM_REMAINDER);
-                ChangeSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_CHANGE);
-                dChangeSum = ChangeSum;
+                dChangeSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_CHANGE);
                 return true;
             }
             catch (Exception ex)
@@ -734,8 +729,6 @@ namespace Atol10_Net
             int iRes;
             if (!IsValid()) return false;
             ClearErr();
-            double dSum;
-            dSum = 0;
             try
             {
                 Login();
@@ -806,8 +799,7 @@ namespace Atol10_Net
 
                 // Change is read after all payments and before closeReceipt. Example: a total of
                 // 950 with dCash 1000 and no other payment gives a change of 50.
-                dSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_CHANGE);
-                dChangeSum = Convert.ToDouble(dSum);
+                dChangeSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_CHANGE);
 
                 iRes = fptr.closeReceipt();
                 if (iRes != 0)
@@ -827,7 +819,7 @@ namespace Atol10_Net
                     fptr.fnQueryData();
                     FiscalNumber = fptr.getParamInt(Constants.LIBFPTR_PARAM_DOCUMENT_NUMBER);
                     DocumentType = fptr.getParamInt(Constants.LIBFPTR_PARAM_RECEIPT_TYPE);
-                    dCheckSum = Convert.ToDouble(fptr.getParamDouble(Constants.LIBFPTR_PARAM_RECEIPT_SUM));
+                    dCheckSum = fptr.getParamDouble(Constants.LIBFPTR_PARAM_RECEIPT_SUM);
                     DocumentDateTime = fptr.getParamDateTime(Constants.LIBFPTR_PARAM_DATE_TIME);
                     sFiscalSignature = fptr.getParamString(Constants.LIBFPTR_PARAM_FISCAL_SIGN);
                     sFiscalNumber = String.Format("{0}", FiscalNumber);
@@ -932,7 +924,7 @@ namespace Atol10_Net
                 fptr.cut();
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -960,7 +952,7 @@ namespace Atol10_Net
                 fptr.openDrawer();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }

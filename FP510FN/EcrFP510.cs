@@ -292,8 +292,7 @@ namespace FP510FN
                 // same holds for the two flags above, which stay false.
                 try
                 {
-                    DocumentType iDocType = Ecr.Info.FsStatus.CurrentDocType;
-                    iDocOpenType = (int)iDocType;
+                    iDocOpenType = (int)Ecr.Info.FsStatus.CurrentDocType;
                 }
                 catch { }
                 return true;
@@ -812,10 +811,8 @@ namespace FP510FN
             Fw16.Ecr.Receipt oCheck = null;
             decimal dCash1 = 0, dCard1 = 0, dCredit1 = 0, dLgota = 0, dAvance1 = 0;
             decimal dTaxSumm18_1 = 0, dTaxSumm10_1 = 0, dTaxSumm18_118_1 = 0, dTaxSumm10_110_1 = 0, dTaxSumm0_1 = 0, dTaxSumm_00_1 = 0;
-            decimal Pay = 0, dConst = 1;
-            Fw16.Ecr.ReceiptEntry oItem;
+            decimal dConst = 1;
             var reason = new Fw16.Model.ReceiptDocument.CorrectionReason() { DT = _ReasonDate, Name = stReasonName, Number = stReasonNumber, Kind = bByPrescription ? Fw16.Model.CorrectionKind.Instruction : Fw16.Model.CorrectionKind.Self };
-            Fw16.Model.ReceiptDocument.CorrectionReason aReason = reason;
             // Type 1 gives Sale and 3 gives Buy. The value is worked out before the check below,
             // which rejects every other type.
             Fw16.Model.ReceiptKind aType = iType == 1 ? Fw16.Model.ReceiptKind.Sale : Fw16.Model.ReceiptKind.Buy;
@@ -837,7 +834,7 @@ namespace FP510FN
                 op.Name = m_stOperatorName;
                 op.TaxId = m_stOperatorINN;
 
-                oCheck = Ecr.Shift.BeginReceipt(op, aReason, aType, (Fs.Native.TaxationType)(byte)iTaxationType, true);
+                oCheck = Ecr.Shift.BeginReceipt(op, reason, aType, (Fs.Native.TaxationType)(byte)iTaxationType, true);
             }
             catch (Exception eErr)
             {
@@ -878,31 +875,31 @@ namespace FP510FN
                 // to the sum, added to the correction receipt. Lines go in before the payments on
                 // this path, while the older path adds tenders first.
                 if (dTaxSumm18_1 > 0)
-                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20, dTaxSumm18_1, dConst));
+                    oCheck.AddEntry(oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20, dTaxSumm18_1, dConst));
                 if (dTaxSumm10_1 > 0)
-                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10, dTaxSumm10_1, dConst));
+                    oCheck.AddEntry(oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10, dTaxSumm10_1, dConst));
                 if (dTaxSumm18_118_1 > 0)
-                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20120, dTaxSumm18_118_1, dConst));
+                    oCheck.AddEntry(oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat20120, dTaxSumm18_118_1, dConst));
                 if (dTaxSumm10_110_1 > 0)
-                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10110, dTaxSumm10_110_1, dConst));
+                    oCheck.AddEntry(oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat10110, dTaxSumm10_110_1, dConst));
                 if (dTaxSumm0_1 > 0)
-                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat0, dTaxSumm0_1, dConst));
+                    oCheck.AddEntry(oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.Vat0, dTaxSumm0_1, dConst));
                 if (dTaxSumm_00_1 > 0)
-                    oCheck.AddEntry(oItem = oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.VatNone, dTaxSumm_00_1, dConst));
+                    oCheck.AddEntry(oCheck.NewItemPriced("", "", Fw16.Native.CmdExecutor.VatCodeType.VatNone, dTaxSumm_00_1, dConst));
 
                 // добавляю оплату
                 if (dCard1 > 0)
-                    Pay = oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Card, dCard1);
+                    oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Card, dCard1);
                 if (dCredit1 > 0)
-                    Pay = oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Credit, dCredit1);
+                    oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Credit, dCredit1);
                 if (dLgota > 0)
-                    Pay = oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Lgot, dLgota);
+                    oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Lgot, dLgota);
                 if (dAvance1 > 0)
-                    Pay = oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Prepaid, dAvance1);
+                    oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Prepaid, dAvance1);
                 if (dCash1 > 0)
-                    Pay = oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Cash, dCash1);
+                    oCheck.AddPayment(Fw16.Native.CmdExecutor.TenderCode.Cash, dCash1);
 
-                Fs.Native.IFiscalRequisite result = oCheck.Complete();
+                oCheck.Complete();
                 oCheck = null;
             }
             catch (Exception eErr)
@@ -924,7 +921,6 @@ namespace FP510FN
             Fw16.Ecr.Correction oCheck = null;
             decimal dCash1 = 0, dCard1 = 0, dCredit1 = 0, dLgota = 0, dAvance1 = 0;
             decimal dTaxSumm18_1 = 0, dTaxSumm10_1 = 0, dTaxSumm18_118_1 = 0, dTaxSumm10_110_1 = 0, dTaxSumm0_1 = 0, dTaxSumm_00_1 = 0;
-            decimal Pay = 0, Amount = 0;
             DateTime dtReasonDate;
 
             if (!IsValid())
@@ -1005,30 +1001,30 @@ namespace FP510FN
 
                 // добавляю оплату
                 if (dCard1 > 0)
-                    Pay = oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Card, dCard1);
+                    oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Card, dCard1);
                 if (dCredit1 > 0)
-                    Pay = oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Credit, dCredit1);
+                    oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Credit, dCredit1);
                 if (dLgota > 0)
-                    Pay = oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Lgot, dLgota);
+                    oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Lgot, dLgota);
                 if (dAvance1 > 0)
-                    Pay = oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Prepaid, dAvance1);
+                    oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Prepaid, dAvance1);
                 if (dCash1 > 0)
-                    Pay = oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Cash, dCash1);
+                    oCheck.AddTender(Fw16.Native.CmdExecutor.TenderCode.Cash, dCash1);
 
                 if (dTaxSumm18_1 > 0)
-                    Amount = oCheck.AddAmount(Fw16.Model.VatCode.Vat20, dTaxSumm18_1);
+                    oCheck.AddAmount(Fw16.Model.VatCode.Vat20, dTaxSumm18_1);
                 if (dTaxSumm10_1 > 0)
-                    Amount = oCheck.AddAmount(Fw16.Model.VatCode.Vat10, dTaxSumm10_1);
+                    oCheck.AddAmount(Fw16.Model.VatCode.Vat10, dTaxSumm10_1);
                 if (dTaxSumm18_118_1 > 0)
-                    Amount = oCheck.AddAmount(Fw16.Model.VatCode.Vat20120, dTaxSumm18_118_1);
+                    oCheck.AddAmount(Fw16.Model.VatCode.Vat20120, dTaxSumm18_118_1);
                 if (dTaxSumm10_110_1 > 0)
-                    Amount = oCheck.AddAmount(Fw16.Model.VatCode.Vat10110, dTaxSumm10_110_1);
+                    oCheck.AddAmount(Fw16.Model.VatCode.Vat10110, dTaxSumm10_110_1);
                 if (dTaxSumm0_1 > 0)
-                    Amount = oCheck.AddAmount(Fw16.Model.VatCode.Vat0, dTaxSumm0_1);
+                    oCheck.AddAmount(Fw16.Model.VatCode.Vat0, dTaxSumm0_1);
                 if (dTaxSumm_00_1 > 0)
-                    Amount = oCheck.AddAmount(Fw16.Model.VatCode.VatNone, dTaxSumm_00_1);
+                    oCheck.AddAmount(Fw16.Model.VatCode.VatNone, dTaxSumm_00_1);
 
-                Fs.Native.IFiscalRequisite result = oCheck.Complete();
+                oCheck.Complete();
                 oCheck = null;
             }
             catch (Exception eErr)
@@ -1459,7 +1455,7 @@ namespace FP510FN
         /// list has to stay in step with the entries added to m_Receipt. OpenCheck and CloseCheck
         /// empty it.
         /// </summary>
-        private System.Collections.Generic.Dictionary<int, ReceiptItem> ReceiptItemList = new System.Collections.Generic.Dictionary<int, ReceiptItem>();
+        private Dictionary<int, ReceiptItem> ReceiptItemList = new Dictionary<int, ReceiptItem>();
         #endregion
     }
 }
