@@ -314,7 +314,7 @@ namespace Domino.Run
 
             try
             {
-                share = new DirectoryInfo(Path.Combine(workgroup.GetPath(dir_name)));
+                share = new DirectoryInfo(workgroup.GetPath(dir_name));
                 var dest = GetPath(dir_name);
                 local = new DirectoryInfo(dest);
 

@@ -71,13 +71,7 @@ namespace Domino
 				public void Publicate() {
 					// Promotes the personal translation to base and clears it; with no personal
 					// one, the base stays unchanged.
-					String t=Translation;
-					if(String.IsNullOrEmpty(OperatingTranslation)) {
-						if(String.IsNullOrEmpty(BaseTranslation))
-							return;
-						t=BaseTranslation;
-					} else {
-						t=OperatingTranslation;
+					if(!String.IsNullOrEmpty(OperatingTranslation)) {
 						BaseTranslation=OperatingTranslation;
 						OperatingTranslation=null;
 					}

@@ -41,7 +41,7 @@ namespace Domino
       // form" choice, which is offered only when a current context exists.
       ContextConditionCount = ContextConditionName.Length;
       if (nls.CurrentCtx == Nls.Context.CommonFormContext) { --ContextConditionCount; }
-      _ContextConditionIndex = (int)config.GetLong("ContextCondition");
+      _ContextConditionIndex = config.GetLong("ContextCondition");
       // An out-of-range stored index goes through the setter, so index 0 (the first condition)
       // takes effect and QueryContext is recomputed from it.
       if (_ContextConditionIndex < 0 || _ContextConditionIndex >= ContextConditionCount) { ContextConditionIndex = 0; }
@@ -67,13 +67,11 @@ namespace Domino
       get
       {
         var list = new List<string>();
-        string name;
         // The count comes from ContextConditionCount, not the array length, so the "last form"
         // name is left out whenever CurrentCtx is 0.
         for (int i = 0; i < ContextConditionCount; ++i)
         {
-          name = ContextConditionName[i];
-          list.Add(Translate(name));
+          list.Add(Translate(ContextConditionName[i]));
         }
         return list.ToArray();
       }
