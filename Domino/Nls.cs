@@ -15,7 +15,7 @@ namespace Domino
 			/// </summary>
 			public const long UnknownContext=-1;		// Use only desired context
 			public const long CommonFormContext=0;
-			public const long TranslatorFormContext=10;	// Аrea where translator work
+			public const long TranslatorFormContext=10;	// Area where translator work
 
 			/// <summary>
 			/// Both -1 and 0 count as the common context.
